@@ -1,0 +1,309 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using MongoDB.Bson;
+using MongoDB.Driver;
+using Brimerel.ICSCommon.Model.Inst;
+using Brimerel.ICSCommon.Model.Security;
+using Brimerel.ICSCommon.Util;
+
+namespace Brimerel.ICSCommon.Dal.MongoDal
+{
+    public interface IInstSecurityAdaptDal
+    {
+        void Insert(InstSecurityAdapt data);
+        string GenerateMasterToken();
+        InstSecurityAdapt GetByDeviceId(string deviceId);
+        List<InstSecurityAdapt> GetAll();
+        bool? UserHasAccess(string deviceId, string sproxPrincipalId);
+        void AddLinkedUser(string deviceId, string principalId, string userName);
+        bool RemoveUser(string deviceId, string userPrincipalId);
+        bool ValidateInstToken(string deviceId, string masterToken, string principalId);
+        long Delete(string deviceId);
+        void MoveToArchive(string deviceId, string archiveComment);
+        List<string> GetAllLinkedDevicesForUser(string userPrincipalId);
+        bool ModifyUserRole(string deviceId, string principalId, string newRole);
+    }
+
+    public class InstSecurityAdaptDal : IInstSecurityAdaptDal
+    {
+
+        public void Insert(InstSecurityAdapt data)
+        {
+            MongoInstance.InstSecurityAdapt.InsertOne(data);
+        }
+
+        public string GenerateMasterToken()
+        {
+            return $"{Guid.NewGuid():N}";
+        }
+
+
+        public InstSecurityAdapt GetByDeviceId(string deviceId)
+        {
+            var builder = Builders<InstSecurityAdapt>.Filter;
+            var filter = builder.Eq(f => f.DeviceId, deviceId);
+            var result = MongoInstance.InstSecurityAdapt.Find(filter).FirstOrDefault();
+            return result;
+        }
+
+        public List<InstSecurityAdapt> GetAll()
+        {
+            var result = MongoInstance.InstSecurityAdapt.Find(FilterDefinition<InstSecurityAdapt>.Empty).ToList();
+            return result;
+        }
+
+        public bool? UserHasAccess(string deviceId, string sproxPrincipalId)
+        {
+            var iar = GetByDeviceId(deviceId);
+            if (iar?.LinkedUsers == null || iar.LinkedUsers.Count == 0 || sproxPrincipalId == null)
+                return null;
+
+            return iar?.LinkedUsers.FirstOrDefault(u => sproxPrincipalId == u.UserPrincipalId) != null;
+        }
+
+        public void AddLinkedUser(string deviceId, string principalId, string userName)
+        {
+            var existingData = GetByDeviceId(deviceId);
+
+            InstSecurityLinkedUser linkedUser = ConstructOrUpdateLinkedUser(principalId, userName, existingData);
+
+            //#1. Updating the current instrument.    
+            MongoInstance.InstSecurityAdapt.UpdateOne(
+                Builders<InstSecurityAdapt>.Filter.Eq(d => d.DeviceId, deviceId),
+                Builders<InstSecurityAdapt>.Update.Combine(
+                    Builders<InstSecurityAdapt>.Update.Push(
+                        d => d.LinkedUsers, linkedUser),
+                    Builders<InstSecurityAdapt>.Update.Pull(
+                        d => d.UsersPendingLinking, principalId))
+            );
+
+            //#2. Update -> set AdministratorUserDisplayName = UserDisplayName
+            MongoInstance.Instrument.UpdateOne(
+                Builders<InstrumentInfo>.Filter.Eq(d => d.DeviceId, deviceId),
+                Builders<InstrumentInfo>.Update.Combine(
+                    Builders<InstrumentInfo>.Update.Set(
+                        d => d.AdministratorUserDisplayName,
+                        linkedUser.UserDisplayName),
+                Builders<InstrumentInfo>.Update.Set(
+                            d => d.AdministratorUserPrincipalId,
+                            linkedUser.UserPrincipalId))
+                );
+        }
+
+
+        /// <summary>
+        /// Removes the user from the linked user list of the instrument's instrument-security (adapt) record.
+        /// </summary>
+        /// <param name="deviceId"></param>
+        /// <param name="userPrincipalId"></param>
+        /// <returns></returns>
+        public bool RemoveUser(string deviceId, string userPrincipalId)
+        {
+            var existingData = GetByDeviceId(deviceId);
+
+            if (userPrincipalId == existingData?.CurrentManager?.UserPrincipalId)
+            {
+                throw new AppException(ErrorCodes.ValidationError, "You cannot remove the administrator.",
+                    $"Can't remove admin-user {userPrincipalId} from device-id {deviceId}");
+            }
+
+            var result = MongoInstance.InstSecurityAdapt.UpdateOne(
+                Builders<InstSecurityAdapt>.Filter.Eq(d => d.DeviceId, deviceId),
+                Builders<InstSecurityAdapt>.Update
+                    .PullFilter(s => s.LinkedUsers, u => u.UserPrincipalId == userPrincipalId)
+            );
+
+            return result?.MatchedCount > 0;
+        }
+
+        /// <summary>
+        /// Returns True if the token was validated against the device, false if not.
+        /// </summary>
+        /// <param name="deviceId"></param>
+        /// <param name="masterToken"></param>
+        /// <param name="principalId"></param>
+        /// <returns></returns>
+        public bool ValidateInstToken(string deviceId, string masterToken, string principalId)
+        {
+            var existingData = GetByDeviceId(deviceId);
+
+            if (existingData == null)
+                return false;
+
+            var currentManager = existingData.CurrentManager;
+
+            // If no current administrator (e.g., current admin got deleted), check if
+            // the original administrator is requesting to become the manager again.
+            if (currentManager == null)
+            {
+                var originalManger = existingData.OriginalManager;
+
+                // Give this user access again if they are the original admin and they have a valid token 
+                if (originalManger?.UserPrincipalId == principalId && existingData.MasterToken == masterToken)
+                {
+                    ModifyManagerWithOriginalAdmin(deviceId);
+                    return true;
+                }
+
+                return false;
+            }
+
+            return currentManager.UserPrincipalId == principalId && existingData.MasterToken == masterToken;
+        }
+
+        public long Delete(string deviceId)
+        {
+            var filter = Builders<InstSecurityAdapt>.Filter.Eq(d => d.DeviceId, deviceId);
+            var result = MongoInstance.InstSecurityAdapt.DeleteOne(filter);
+            if (result == null)
+                return 0;
+            return result.DeletedCount;
+        }
+
+        public void MoveToArchive(string deviceId, string archiveComment)
+        {
+            var result = GetByDeviceId(deviceId);
+
+            // Add archive details (AppDbContext)
+            MongoInstance.InstSecurityAdaptArchive.InsertOne(new InstSecurityAdaptArchive(result, archiveComment));
+
+            Delete(deviceId);
+        }
+
+        /// <summary>
+        /// Returns all the device-ids the given user is linked to
+        /// </summary>
+        /// <param name="userPrincipalId"></param>
+        /// <returns></returns>
+        public List<string> GetAllLinkedDevicesForUser(string userPrincipalId)
+        {
+            var filter = Builders<InstSecurityAdapt>.Filter.ElemMatch(d => d.LinkedUsers, d => d.UserPrincipalId == userPrincipalId);
+            var result = MongoInstance.InstSecurityAdapt.Find(filter).Project(r => r.DeviceId).ToList();
+
+            return result;
+        }
+
+
+        /// <summary>
+        /// Modifies the manager -- for now just considering "Admin", removing a user from the linked user list.
+        /// </summary>
+        /// <param name="deviceId"></param>
+        /// <param name="principalId"></param>
+        /// <param name="newRole"></param>
+        /// <returns></returns>
+        public bool ModifyUserRole(string deviceId, string principalId, string newRole)
+        {
+            if (!newRole.Equals("Admin", StringComparison.OrdinalIgnoreCase))
+                return false;
+
+            var existingData = GetByDeviceId(deviceId);
+            //this implies that we are demoting someone who is not admin...so no-op is okay.
+            if (existingData == null || 
+                existingData.CurrentManager.UserPrincipalId == null ||
+                (existingData.CurrentManager.UserPrincipalId != principalId 
+                && existingData.OriginalManager.UserPrincipalId != principalId))
+                return false;
+
+            InstSecurityLinkedUser oldUserInfo = ConstructOrUpdateLinkedUserForUpdateManager(principalId, existingData);
+
+            var newUserInfo = existingData.LinkedUsers.Find(u => u.UserPrincipalId == principalId);
+            var result = MongoInstance.InstSecurityAdapt.UpdateOne(
+                Builders<InstSecurityAdapt>.Filter.Eq(d => d.DeviceId, deviceId),
+                Builders<InstSecurityAdapt>.Update.Combine(
+                    Builders<InstSecurityAdapt>.Update.Push(d => d.LinkedUsers, oldUserInfo),
+                    Builders<InstSecurityAdapt>.Update.PullFilter(s => s.LinkedUsers, u => u.UserPrincipalId == principalId),
+                    Builders<InstSecurityAdapt>.Update.Set(d => d.CurrentManager, newUserInfo))
+            );
+
+            //Replace manager name and principal
+            MongoInstance.Instrument.UpdateOne(
+                Builders<InstrumentInfo>.Filter.Eq(d => d.DeviceId, deviceId),
+                Builders<InstrumentInfo>.Update.Combine(
+                    Builders<InstrumentInfo>.Update.Set(d => d.AdministratorUserDisplayName, newUserInfo.UserDisplayName),
+                    Builders<InstrumentInfo>.Update.Set(d => d.AdministratorUserPrincipalId, newUserInfo.UserPrincipalId))
+            );
+            return result?.MatchedCount > 0;
+        }
+
+
+        #region Private Methods
+
+
+        private InstSecurityLinkedUser ConstructOrUpdateLinkedUser(string principalId, string userName, InstSecurityAdapt existingData)
+        {
+            var builder = Builders<SproxUserInfo>.Filter;  //variable
+            var filter = builder.Eq(f => f.PrincipalId, principalId); //field search
+            SproxUserInfo sproxUser = MongoInstance.SproxUserInfo.Find(filter).FirstOrDefault();
+
+            if (string.IsNullOrEmpty(userName) || principalId == null)
+            {
+                var firstName = sproxUser?.FirstName;
+                var lastName = sproxUser?.LastName;
+                userName = firstName + " " + lastName;
+            }
+
+            var linkedUser = existingData.LinkedUsers.FirstOrDefault(u => u.UserPrincipalId == principalId);
+            if (linkedUser == null)
+                return new InstSecurityLinkedUser(principalId, userName);
+
+            linkedUser.UpdateLinkedDate();
+            linkedUser.CheckIfUserIsPresentInSprox(sproxUser);
+            return linkedUser;
+        }
+
+        private InstSecurityLinkedUser ConstructOrUpdateLinkedUserForUpdateManager(string principalId, InstSecurityAdapt existingData)
+        {
+            // Check if linkedUser's principalId is equal to the givenId(principalId).
+            // If found -> We are changing the roles from User to Admin and vice-versa
+            // If not found -> It must be a new user adding in
+
+            var linkedUser = existingData.LinkedUsers.Find(u => u.UserPrincipalId == principalId);
+
+            if (linkedUser != null )
+            {
+                if (linkedUser.CheckIfUserIsPresentInSprox())
+                    linkedUser.UserState = InstSecurityLinkedUserState.Active.ToString();
+                else
+                    linkedUser.UserState = InstSecurityLinkedUserState.InvitationSent.ToString();
+                return linkedUser;
+            }
+
+            SproxUserInfo sproxUserInfo = MongoInstance.SproxUserInfo.Find(
+                    Builders<SproxUserInfo>.Filter.Eq(d => d.PrincipalId, principalId))
+                    .FirstOrDefault();
+
+            var firstName = sproxUserInfo?.FirstName;
+            var lastName = sproxUserInfo?.LastName;
+            var userName = firstName + " " + lastName;
+
+            linkedUser = new InstSecurityLinkedUser(principalId, userName);
+            linkedUser.CheckIfUserIsPresentInSprox();
+
+            return linkedUser;
+        }
+
+        /// <summary>
+        /// Changing the manager back to the original admin
+        /// Restricted to Admin->User transactions only (Disconnect path)
+        /// </summary>
+        /// <param name="deviceId"></param>
+        private void ModifyManagerWithOriginalAdmin(string deviceId)
+        {
+            var originalManager = GetByDeviceId(deviceId)?.OriginalManager;
+
+            MongoInstance.InstSecurityAdapt.UpdateOne(
+                Builders<InstSecurityAdapt>.Filter.Eq(d => d.DeviceId, deviceId),
+                Builders<InstSecurityAdapt>.Update.Combine(
+                    Builders<InstSecurityAdapt>.Update.Set(d => d.CurrentManager, originalManager),
+                    Builders<InstSecurityAdapt>.Update.Set(d => d.OriginalManager, null)));
+
+            //Update the instrument info should happen too - the only reason why we are not doing
+            //this part is because we know we are swapping this with the original admin, so
+            //no point in replacing the mongo id again
+        }
+
+        #endregion
+
+    }
+}

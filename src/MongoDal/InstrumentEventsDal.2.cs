@@ -1,0 +1,246 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using MongoDB.Bson;
+using MongoDB.Driver;
+using Brimerel.ICSCommon.Model.Inst;
+using Brimerel.ICSCommon.Util;
+
+namespace Brimerel.ICSCommon.Dal.MongoDal
+{
+    public interface IInstrumentEventsDal
+    {
+        InstrumentEventsWithActivity GetByDeviceIdPaged(string deviceId, string sort, string filter, int? skip = null, int? limit = null);
+        long GetEventsFilteredCount(string deviceId, string filter);
+        List<InstrumentEvent> GetRecentEventsByDeviceId(string deviceId);
+        InstrumentEvent GetBySequenceId(string deviceId, string sequenceId);
+        void InsertEvent(InstrumentEvent instEvent);
+        void InsertOrUpdate(InstrumentEvent instEvent);
+        EventSearchSummary GetEventsSearchSummary(string deviceId);
+        List<InstrumentEvent> GetEventsByDeviceId(string deviceId);
+        List<string> GetDisplayNamesByDeviceIds(List<string> deviceIdList);
+    }
+
+    public class InstrumentEventsDal : IInstrumentEventsDal
+    {
+        /// <summary>
+        /// Get the list of instrument events, sorted and filtered, and portion specified.
+        /// </summary>
+        /// <param name="deviceId"></param>
+        /// <param name="sort"></param>
+        /// <param name="filter"></param>
+        /// <param name="skip"></param>
+        /// <param name="limit"></param>
+        /// <returns></returns>
+        public InstrumentEventsWithActivity GetByDeviceIdPaged(string deviceId, string sort, string filter,
+            int? skip = null, int? limit = null)
+        {
+            InstrumentEventsWithActivity result;
+            var filterResult =
+                Builders<InstrumentEvent>.Filter.Eq(
+                    d => d.DeviceId, deviceId);
+            //If EventType is under InstrumentActivity enum, clear filter, since that's handled separately.
+            //otherwise, setup filter
+            filter = InstrumentFilterToMongo.ExpandToEventTypes(filter);
+            if (!string.IsNullOrEmpty(filter))
+            {
+                try
+                {
+                    filterResult &= BsonDocument.Parse(filter);
+                }
+                catch (Exception e)
+                {
+                    throw new AppException(ErrorCodes.ValidationError,
+                        "Failed to parse provided filter. Failed to parse: " + filter, e.ToString());
+                }
+            }
+
+            SortDefinition<InstrumentEvent> sortDefinition = Builders<InstrumentEvent>.Sort.Descending(f => f.RunDate);
+            if (!string.IsNullOrEmpty(sort))
+            {
+                try
+                {
+                    sortDefinition = BsonDocument.Parse(sort);
+                }
+                catch (Exception e)
+                {
+                    throw new AppException(ErrorCodes.ValidationError,
+                        "Failed to parse provided sort: " + sort, e.ToString());
+                }
+            }
+            //Handle case when its filtered out of count and skip.   
+            if (skip == null)
+            {
+                result = new InstrumentEventsWithActivity(deviceId);
+                result.EventList = MongoInstance.InstrumentEvent.Find(filterResult)
+                    .Sort(sortDefinition)
+                    .Limit(limit)
+                    .ToList();
+                result.FilteredRecordCount = 0;
+                //Insert Activity Profile
+                result.GetOverallActivityDetails();
+            }
+            else
+            {
+                result = new InstrumentEventsWithActivity(deviceId);
+                //Get Total number of events filtered
+                result.FilteredRecordCount = MongoInstance.InstrumentEvent.Count(filterResult);
+
+                result.EventList = MongoInstance.InstrumentEvent.Find(filterResult)
+                    .Sort(sortDefinition)
+                    .Skip(skip)
+                    .Limit(limit)
+                    .ToList();
+
+                //Insert Activity Profile
+                result.GetOverallActivityDetails();
+            }
+
+            return result;
+        }
+
+        /// <summary>
+        /// Get total number of event records count in the collection for the given deviceId and filter.
+        /// </summary>
+        /// <param name="deviceId"></param>
+        /// <param name="filter"></param>
+        /// <returns></returns>
+        public long GetEventsFilteredCount(string deviceId, string filter)
+        {
+            var filterResult =
+                Builders<InstrumentEvent>.Filter.Eq(
+                    d => d.DeviceId, deviceId);
+            if (!string.IsNullOrEmpty(filter))
+            {
+                try
+                {
+                    filterResult &= BsonDocument.Parse(filter);
+                }
+                catch (Exception e)
+                {
+                    throw new AppException(ErrorCodes.ValidationError,
+                        "Failed to parse provided filter. Failed to parse: " + filter, e.ToString());
+                }
+            }
+            
+            long result = MongoInstance.InstrumentEvent.Count(filterResult);
+
+            return result;
+        }
+
+        /// <summary>
+        /// Will return recent events (e.g., top 10 most recent).
+        /// </summary>
+        /// <param name="deviceId"></param>
+        /// <returns></returns>
+        public List<InstrumentEvent> GetRecentEventsByDeviceId(string deviceId)
+        {
+            var result = MongoInstance.InstrumentEvent.Find(
+                    Builders<InstrumentEvent>.Filter.Eq(d => d.DeviceId, deviceId))
+                .Sort(Builders<InstrumentEvent>.Sort.Descending(f => f.RunDate))
+                .Limit(10)
+                .ToList();
+            return result;
+        }
+
+
+        /// <summary>
+        /// Gets the event based on the given deviceId and sequenceId.  Only one should be returned, no more.
+        /// </summary>
+        /// <param name="deviceId"></param>
+        /// <param name="sequenceId"></param>
+        /// <returns></returns>
+        public InstrumentEvent GetBySequenceId(string deviceId, string sequenceId)
+        {
+            var result = MongoInstance.InstrumentEvent.Find(
+                Builders<InstrumentEvent>.Filter.Eq(d => d.DeviceId, deviceId) &
+                Builders<InstrumentEvent>.Filter.Eq(d => d.SequenceId, sequenceId)
+            ).FirstOrDefault();
+            return result;
+        }
+
+        /// <summary>
+        /// Insert event into InstrumentEvents.
+        /// </summary>
+        /// <param name="instEvent"></param>
+        public void InsertEvent(InstrumentEvent instEvent)
+        {
+            if (instEvent == null)
+            {
+                return;
+            }
+
+            MongoInstance.InstrumentEvent.InsertOne(instEvent);
+        }
+
+        /// <summary>
+        /// Insert (or update) an event into InstrumentEvents.
+        /// </summary>
+        /// <param name="instEvent">The event to be placed (or updated) in the User's Mongo DB collection</param>
+        public void InsertOrUpdate(InstrumentEvent instEvent)
+        {
+            UpdateOptions opts = new UpdateOptions {IsUpsert = true};
+            //Using InsertOrUpdate, insert the event
+            var result = MongoInstance.InstrumentEvent.ReplaceOne(
+                Builders<InstrumentEvent>.Filter.Eq(d => d.SequenceId, instEvent.SequenceId) &
+                Builders<InstrumentEvent>.Filter.Eq(d => d.DeviceId, instEvent.DeviceId),
+                instEvent,
+                opts);
+        }
+
+
+        /// <summary>
+        /// Gets summary of event types to seed the UI Search drop-down
+        /// </summary>
+        /// <param name="deviceId"></param>
+        /// <returns></returns>
+        public EventSearchSummary GetEventsSearchSummary(string deviceId)
+        {
+            var builder = Builders<InstrumentEvent>.Filter;
+            var filter = builder.Eq(f => f.DeviceId, deviceId);
+
+            var sort = Builders<InstrumentEvent>.Sort.Descending(f => f.RunDate);
+            var events =
+                MongoInstance.InstrumentEvent.Find(filter)
+                    .Sort(sort)
+                    .ToList();
+            EventSearchSummary res = new EventSearchSummary();
+            for (int i = 0; i < events.Count; i++)
+            {
+                res.AddEventType(events[i].EventType);
+            }
+
+            return res;
+        }
+
+        /// <summary>
+        /// Returns all events for a specified Device ID
+        /// </summary>
+        /// <param name="deviceId"></param>
+        /// <returns></returns>
+        public List<InstrumentEvent> GetEventsByDeviceId(string deviceId)
+        {
+            List<InstrumentEvent> result = MongoInstance.InstrumentEvent.Find(
+                Builders<InstrumentEvent>.Filter.Eq(
+                    d => d.DeviceId, deviceId)
+            ).ToList();
+
+            return result;
+        }
+
+        /// <summary>
+        /// Simple projection on instruments for DisplayNames
+        /// </summary>
+        /// <param name="deviceIdList"></param>
+        /// <returns></returns>
+        public List<string> GetDisplayNamesByDeviceIds(List<string> deviceIdList)
+        {
+
+            var builder = Builders<InstrumentInfo>.Filter; //field search
+            var filter = builder.In(f => f.DeviceId, deviceIdList);
+            var result = MongoInstance.Instrument.Find(filter).SortByDescending(f => f.LastSeenTimeStamp).Project(f=>f.DisplayName).ToList();
+
+            return result;
+        }
+    }
+}
