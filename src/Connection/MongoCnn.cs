@@ -36,6 +36,7 @@ namespace Brimerel.ICSCommon.Dal.Connection
         public const string Instsettings = "instsetting";
         public const string dcmigrationhistory = "dcmigrationhistory";
         public const string instconnectivityhistory = "instconnectivityhistory";
+        public const string sproxuserinfo = "sproxuserinfo";
 
     }
 
@@ -196,6 +197,8 @@ namespace Brimerel.ICSCommon.Dal.Connection
         public static IMongoCollection<AppSettingsDynamic> AppSettingCollection => _database.GetCollection<AppSettingsDynamic>(CollectionName.appsetting);
 
         public static IMongoCollection<JobLogEntry> JobLogCollection => _database.GetCollection<JobLogEntry>(CollectionName.joblog);
+
+        public static IMongoCollection<SproxUserInfo> SproxUserInfo => _database.GetCollection<SproxUserInfo>(CollectionName.sproxuserinfo);
 
         /// <summary>
         /// Returns true only after the source was renamed; throws when either name is null or

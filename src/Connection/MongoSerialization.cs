@@ -307,6 +307,14 @@ namespace Brimerel.ICSCommon.Dal.Connection
                 cm.MapIdMember(c => c.DeviceId);
             });
 
+            // For serializing SproxUserInfo.
+            BsonClassMap.RegisterClassMap<SproxUserInfo>(cm =>
+            {
+                cm.AutoMap();
+                cm.MapIdMember(c => c.PrincipalId);
+                cm.SetIgnoreExtraElements(true);
+            });
+
             // For serializing schema upgrade.
             BsonClassMap.RegisterClassMap<AppStartup>(cm =>
             {

@@ -3,6 +3,7 @@ using MongoDB.Bson;
 using MongoDB.Driver;
 using Brimerel.ICSCommon.Model.Security;
 using Brimerel.ICSCommon.Util;
+using Brimerel.ICSCommon.Dal.Connection;
 
 namespace Brimerel.ICSCommon.Dal.MongoDal
 {
@@ -15,26 +16,29 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
 
         void Insert(List<AppSecurity> appSecurity);
     }
+}
 
+namespace Brimerel.ICSCommon.Dal.MongoDal.V2
+{
     public class AppAdminSecurityDal: IAppAdminSecurityDal
     {
         public AppSecurity GetAppUserRoleByPrincipalId(string principalId)
         {
-            var result = MongoInstance.AppSecurity.Find(
-                Builders<AppSecurity>.Filter.Eq(d => d.UserPrincipalId, principalId)
+            var result = MongoCnn.AppSecurity.Find(
+                Builders<AppSecurity>.Filter.Eq(d => d.PrincipalId, principalId)
             ).FirstOrDefault();
             return result;
         }
 
         public List<AppSecurity> GetAllAppAdminUsers()
         {
-            var result = MongoInstance.AppSecurity.Find(FilterDefinition<AppSecurity>.Empty).ToList();
+            var result = MongoCnn.AppSecurity.Find(FilterDefinition<AppSecurity>.Empty).ToList();
             return result;
         }
 
         public long CountRecordsInCollection()
         {
-            var result = MongoInstance.AppSecurity.CountDocuments(FilterDefinition<AppSecurity>.Empty);
+            var result = MongoCnn.AppSecurity.CountDocuments(FilterDefinition<AppSecurity>.Empty);
             return result;
         }
 
@@ -44,7 +48,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
             if (appSecurity == null)
                 return;
 
-            MongoInstance.AppSecurity.InsertMany(appSecurity);
+            MongoCnn.AppSecurity.InsertMany(appSecurity);
         }
     }
 }

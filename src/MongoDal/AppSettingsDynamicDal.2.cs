@@ -1,4 +1,5 @@
 using MongoDB.Driver;
+using Brimerel.ICSCommon.Dal.Connection;
 
 namespace Brimerel.ICSCommon.Dal.MongoDal
 {
@@ -7,18 +8,21 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
         void Replace(AppSettingsDynamic appSettings);
         AppSettingsDynamic Get();
     }
+}
 
+namespace Brimerel.ICSCommon.Dal.MongoDal.V2
+{
     public class AppSettingsDynamicDal : IAppSettingsDynamicDal
     {
         public void Replace(AppSettingsDynamic appSettings)
         {
-            var result = MongoInstance.AppSettingsDynamic.ReplaceOne(FilterDefinition<AppSettingsDynamic>.Empty, appSettings,
+            var result = MongoCnn.AppSettingCollection.ReplaceOne(FilterDefinition<AppSettingsDynamic>.Empty, appSettings,
                 new ReplaceOptions{IsUpsert = true});
         }
 
         public AppSettingsDynamic Get()
         {
-            var data = MongoInstance.AppSettingsDynamic.Find(FilterDefinition<AppSettingsDynamic>.Empty).FirstOrDefault();
+            var data = MongoCnn.AppSettingCollection.Find(FilterDefinition<AppSettingsDynamic>.Empty).FirstOrDefault();
 
             return data;
         }

@@ -1,6 +1,7 @@
 using MongoDB.Bson;
 using MongoDB.Driver;
 using System;
+using Brimerel.ICSCommon.Dal.Connection;
 
 namespace Brimerel.ICSCommon.Dal.MongoDal
 {
@@ -10,22 +11,25 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
         int NextAutoIncrementIdAsInt(string id, int reserveCount = 1);
         string InstCommandAutoIncId(string deviceId);
     }
+}
 
+namespace Brimerel.ICSCommon.Dal.MongoDal.V2
+{
     public class AutoIncDal : IAutoIncDal
     {
         public long NextAutoIncrementId(string id, int reserveCount = 1)
         {
             int reserved = Math.Max(1, reserveCount);
             var result =
-                MongoInstance.AutoInc.FindOneAndUpdate(
+                MongoCnn.AutoIncColl.FindOneAndUpdate(
                     Builders<AutoInc>.Filter.Eq(d =>d.Id, id), 
-                    Builders<AutoInc>.Update.Inc(f => f.Seq, reserved),
+                    Builders<AutoInc>.Update.Inc(f => f.AutoIncId, reserved),
                     new FindOneAndUpdateOptions<AutoInc>
                     {
                         IsUpsert = true,
                         ReturnDocument = ReturnDocument.After
                     });
-            return (result.Seq - reserved) + 1; //the record returned is the upper limit reserved...this will be lower limit.
+            return (result.AutoIncId - reserved) + 1; //the record returned is the upper limit reserved...this will be lower limit.
         }
 
 

@@ -1,4 +1,5 @@
 using Brimerel.ICSCommon.Model.Inst;
+using Brimerel.ICSCommon.Dal.Connection;
 
 namespace Brimerel.ICSCommon.Dal.MongoDal
 {
@@ -6,12 +7,15 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
     {
         void Insert(DcMigrationHistoryData dcMigrationData);
     }
+}
 
+namespace Brimerel.ICSCommon.Dal.MongoDal.V2
+{
     public class DcMigrationHistoryDal : IDcMigrationHistoryDal
     {
         public void Insert(DcMigrationHistoryData dcMigrationData)
         {
-            MongoInstance.DcMigrationHistory.InsertOne(dcMigrationData);
+            MongoCnn.DcMigrationHistoryCollection.InsertOne(dcMigrationData);
         }
     }
 }

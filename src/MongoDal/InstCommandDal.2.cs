@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using Brimerel.ICSCommon.Model.Inst;
+using Brimerel.ICSCommon.Dal.Connection;
 
 namespace Brimerel.ICSCommon.Dal.MongoDal
 {
@@ -10,7 +11,10 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
         InstCommandMessage Insert(string deviceId, InstCommand instCommand);
         List<InstCommandMessage> GetUnseenCommandMessages(string deviceId, long lastMessageIdSeen);
     }
+}
 
+namespace Brimerel.ICSCommon.Dal.MongoDal.V2
+{
     public class InstCommandDal : IInstCommandDal
     {
 
@@ -22,16 +26,16 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
         /// <returns></returns>
         public InstCommandMessage Insert(string deviceId, InstCommand instCommand)
         {
-            var status = MongoInstance.AutoInc.FindOneAndUpdate(
+            var status = MongoCnn.AutoIncColl.FindOneAndUpdate(
                 Builders<AutoInc>.Filter.Eq(d => d.Id, new AutoIncDal().InstCommandAutoIncId(deviceId)),
-                Builders<AutoInc>.Update.Inc(f => f.Seq, 1),
+                Builders<AutoInc>.Update.Inc(f => f.AutoIncId, 1),
                 new FindOneAndUpdateOptions<AutoInc>
                 {
                     IsUpsert = true,
                     ReturnDocument = ReturnDocument.After
                 });
-            var commandMessage = new InstCommandMessage(deviceId, (long)status.Seq, instCommand);
-            MongoInstance.InstCommands.InsertOne(commandMessage);
+            var commandMessage = new InstCommandMessage(deviceId, (long)status.AutoIncId, instCommand);
+            MongoCnn.InstCommandMessageCollection.InsertOne(commandMessage);
             return commandMessage;
         }
 
@@ -44,8 +48,8 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
         public List<InstCommandMessage> GetUnseenCommandMessages(string deviceId, long lastMessageIdSeen)
         {
             var builder = Builders<InstCommandMessage>.Filter;
-            var filter = builder.Gt(f => f.MessageId, lastMessageIdSeen) & builder.Eq(f => f.DeviceId, deviceId);
-            var result = MongoInstance.InstCommands.Find(filter).SortBy(f => f.MessageId).ToList();
+            var filter = builder.Gt(f => f.Id.MessageId, lastMessageIdSeen) & builder.Eq(f => f.Id.DeviceId, deviceId);
+            var result = MongoCnn.InstCommandMessageCollection.Find(filter).SortBy(f => f.Id.MessageId).ToList();
             return result;
         }
     }

@@ -6,6 +6,7 @@ using MongoDB.Driver;
 using Brimerel.ICSCommon.Model.Inst;
 using Brimerel.ICSCommon.Model.Security;
 using Brimerel.ICSCommon.Util;
+using Brimerel.ICSCommon.Dal.Connection;
 
 namespace Brimerel.ICSCommon.Dal.MongoDal
 {
@@ -24,13 +25,16 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
         List<string> GetAllLinkedDevicesForUser(string userPrincipalId);
         bool ModifyUserRole(string deviceId, string principalId, string newRole);
     }
+}
 
+namespace Brimerel.ICSCommon.Dal.MongoDal.V2
+{
     public class InstSecurityAdaptDal : IInstSecurityAdaptDal
     {
 
         public void Insert(InstSecurityAdapt data)
         {
-            MongoInstance.InstSecurityAdapt.InsertOne(data);
+            MongoCnn.InstSecurityCollection.InsertOne(data);
         }
 
         public string GenerateMasterToken()
@@ -43,51 +47,51 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
         {
             var builder = Builders<InstSecurityAdapt>.Filter;
             var filter = builder.Eq(f => f.DeviceId, deviceId);
-            var result = MongoInstance.InstSecurityAdapt.Find(filter).FirstOrDefault();
+            var result = MongoCnn.InstSecurityCollection.Find(filter).FirstOrDefault();
             return result;
         }
 
         public List<InstSecurityAdapt> GetAll()
         {
-            var result = MongoInstance.InstSecurityAdapt.Find(FilterDefinition<InstSecurityAdapt>.Empty).ToList();
+            var result = MongoCnn.InstSecurityCollection.Find(FilterDefinition<InstSecurityAdapt>.Empty).ToList();
             return result;
         }
 
         public bool? UserHasAccess(string deviceId, string sproxPrincipalId)
         {
             var iar = GetByDeviceId(deviceId);
-            if (iar?.LinkedUsers == null || iar.LinkedUsers.Count == 0 || sproxPrincipalId == null)
+            if (iar?.Users == null || iar.Users.Count == 0 || sproxPrincipalId == null)
                 return null;
 
-            return iar?.LinkedUsers.FirstOrDefault(u => sproxPrincipalId == u.UserPrincipalId) != null;
+            return iar?.Users.FirstOrDefault(u => sproxPrincipalId == u.PrincipalId) != null;
         }
 
         public void AddLinkedUser(string deviceId, string principalId, string userName)
         {
             var existingData = GetByDeviceId(deviceId);
 
-            InstSecurityLinkedUser linkedUser = ConstructOrUpdateLinkedUser(principalId, userName, existingData);
+            InstUserAdapt linkedUser = ConstructOrUpdateLinkedUser(principalId, userName, existingData);
 
             //#1. Updating the current instrument.    
-            MongoInstance.InstSecurityAdapt.UpdateOne(
+            MongoCnn.InstSecurityCollection.UpdateOne(
                 Builders<InstSecurityAdapt>.Filter.Eq(d => d.DeviceId, deviceId),
                 Builders<InstSecurityAdapt>.Update.Combine(
                     Builders<InstSecurityAdapt>.Update.Push(
-                        d => d.LinkedUsers, linkedUser),
+                        d => d.Users, linkedUser),
                     Builders<InstSecurityAdapt>.Update.Pull(
                         d => d.UsersPendingLinking, principalId))
             );
 
             //#2. Update -> set AdministratorUserDisplayName = UserDisplayName
-            MongoInstance.Instrument.UpdateOne(
+            MongoCnn.InstInfoCollection.UpdateOne(
                 Builders<InstrumentInfo>.Filter.Eq(d => d.DeviceId, deviceId),
                 Builders<InstrumentInfo>.Update.Combine(
                     Builders<InstrumentInfo>.Update.Set(
                         d => d.AdministratorUserDisplayName,
-                        linkedUser.UserDisplayName),
+                        linkedUser.UserName),
                 Builders<InstrumentInfo>.Update.Set(
                             d => d.AdministratorUserPrincipalId,
-                            linkedUser.UserPrincipalId))
+                            linkedUser.PrincipalId))
                 );
         }
 
@@ -102,16 +106,16 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
         {
             var existingData = GetByDeviceId(deviceId);
 
-            if (userPrincipalId == existingData?.CurrentManager?.UserPrincipalId)
+            if (userPrincipalId == existingData?.CurrentManager?.PrincipalId)
             {
                 throw new AppException(ErrorCodes.ValidationError, "You cannot remove the administrator.",
                     $"Can't remove admin-user {userPrincipalId} from device-id {deviceId}");
             }
 
-            var result = MongoInstance.InstSecurityAdapt.UpdateOne(
+            var result = MongoCnn.InstSecurityCollection.UpdateOne(
                 Builders<InstSecurityAdapt>.Filter.Eq(d => d.DeviceId, deviceId),
                 Builders<InstSecurityAdapt>.Update
-                    .PullFilter(s => s.LinkedUsers, u => u.UserPrincipalId == userPrincipalId)
+                    .PullFilter(s => s.Users, u => u.PrincipalId == userPrincipalId)
             );
 
             return result?.MatchedCount > 0;
@@ -140,7 +144,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
                 var originalManger = existingData.OriginalManager;
 
                 // Give this user access again if they are the original admin and they have a valid token 
-                if (originalManger?.UserPrincipalId == principalId && existingData.MasterToken == masterToken)
+                if (originalManger?.PrincipalId == principalId && existingData.MasterToken == masterToken)
                 {
                     ModifyManagerWithOriginalAdmin(deviceId);
                     return true;
@@ -149,13 +153,13 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
                 return false;
             }
 
-            return currentManager.UserPrincipalId == principalId && existingData.MasterToken == masterToken;
+            return currentManager.PrincipalId == principalId && existingData.MasterToken == masterToken;
         }
 
         public long Delete(string deviceId)
         {
             var filter = Builders<InstSecurityAdapt>.Filter.Eq(d => d.DeviceId, deviceId);
-            var result = MongoInstance.InstSecurityAdapt.DeleteOne(filter);
+            var result = MongoCnn.InstSecurityCollection.DeleteOne(filter);
             if (result == null)
                 return 0;
             return result.DeletedCount;
@@ -166,7 +170,8 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
             var result = GetByDeviceId(deviceId);
 
             // Add archive details (AppDbContext)
-            MongoInstance.InstSecurityAdaptArchive.InsertOne(new InstSecurityAdaptArchive(result, archiveComment));
+            result.ArchiveComment = archiveComment;
+            MongoCnn.zUnregistered_InstSecurityCollection.InsertOne(result);
 
             Delete(deviceId);
         }
@@ -178,8 +183,8 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
         /// <returns></returns>
         public List<string> GetAllLinkedDevicesForUser(string userPrincipalId)
         {
-            var filter = Builders<InstSecurityAdapt>.Filter.ElemMatch(d => d.LinkedUsers, d => d.UserPrincipalId == userPrincipalId);
-            var result = MongoInstance.InstSecurityAdapt.Find(filter).Project(r => r.DeviceId).ToList();
+            var filter = Builders<InstSecurityAdapt>.Filter.ElemMatch(d => d.Users, d => d.PrincipalId == userPrincipalId);
+            var result = MongoCnn.InstSecurityCollection.Find(filter).Project(r => r.DeviceId).ToList();
 
             return result;
         }
@@ -200,28 +205,28 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
             var existingData = GetByDeviceId(deviceId);
             //this implies that we are demoting someone who is not admin...so no-op is okay.
             if (existingData == null || 
-                existingData.CurrentManager.UserPrincipalId == null ||
-                (existingData.CurrentManager.UserPrincipalId != principalId 
-                && existingData.OriginalManager.UserPrincipalId != principalId))
+                existingData.CurrentManager.PrincipalId == null ||
+                (existingData.CurrentManager.PrincipalId != principalId 
+                && existingData.OriginalManager.PrincipalId != principalId))
                 return false;
 
-            InstSecurityLinkedUser oldUserInfo = ConstructOrUpdateLinkedUserForUpdateManager(principalId, existingData);
+            InstUserAdapt oldUserInfo = ConstructOrUpdateLinkedUserForUpdateManager(principalId, existingData);
 
-            var newUserInfo = existingData.LinkedUsers.Find(u => u.UserPrincipalId == principalId);
-            var result = MongoInstance.InstSecurityAdapt.UpdateOne(
+            var newUserInfo = existingData.Users.Find(u => u.PrincipalId == principalId);
+            var result = MongoCnn.InstSecurityCollection.UpdateOne(
                 Builders<InstSecurityAdapt>.Filter.Eq(d => d.DeviceId, deviceId),
                 Builders<InstSecurityAdapt>.Update.Combine(
-                    Builders<InstSecurityAdapt>.Update.Push(d => d.LinkedUsers, oldUserInfo),
-                    Builders<InstSecurityAdapt>.Update.PullFilter(s => s.LinkedUsers, u => u.UserPrincipalId == principalId),
+                    Builders<InstSecurityAdapt>.Update.Push(d => d.Users, oldUserInfo),
+                    Builders<InstSecurityAdapt>.Update.PullFilter(s => s.Users, u => u.PrincipalId == principalId),
                     Builders<InstSecurityAdapt>.Update.Set(d => d.CurrentManager, newUserInfo))
             );
 
             //Replace manager name and principal
-            MongoInstance.Instrument.UpdateOne(
+            MongoCnn.InstInfoCollection.UpdateOne(
                 Builders<InstrumentInfo>.Filter.Eq(d => d.DeviceId, deviceId),
                 Builders<InstrumentInfo>.Update.Combine(
-                    Builders<InstrumentInfo>.Update.Set(d => d.AdministratorUserDisplayName, newUserInfo.UserDisplayName),
-                    Builders<InstrumentInfo>.Update.Set(d => d.AdministratorUserPrincipalId, newUserInfo.UserPrincipalId))
+                    Builders<InstrumentInfo>.Update.Set(d => d.AdministratorUserDisplayName, newUserInfo.UserName),
+                    Builders<InstrumentInfo>.Update.Set(d => d.AdministratorUserPrincipalId, newUserInfo.PrincipalId))
             );
             return result?.MatchedCount > 0;
         }
@@ -230,11 +235,11 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
         #region Private Methods
 
 
-        private InstSecurityLinkedUser ConstructOrUpdateLinkedUser(string principalId, string userName, InstSecurityAdapt existingData)
+        private InstUserAdapt ConstructOrUpdateLinkedUser(string principalId, string userName, InstSecurityAdapt existingData)
         {
             var builder = Builders<SproxUserInfo>.Filter;  //variable
             var filter = builder.Eq(f => f.PrincipalId, principalId); //field search
-            SproxUserInfo sproxUser = MongoInstance.SproxUserInfo.Find(filter).FirstOrDefault();
+            SproxUserInfo sproxUser = MongoCnn.SproxUserInfo.Find(filter).FirstOrDefault();
 
             if (string.IsNullOrEmpty(userName) || principalId == null)
             {
@@ -243,22 +248,22 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
                 userName = firstName + " " + lastName;
             }
 
-            var linkedUser = existingData.LinkedUsers.FirstOrDefault(u => u.UserPrincipalId == principalId);
+            var linkedUser = existingData.Users.FirstOrDefault(u => u.PrincipalId == principalId);
             if (linkedUser == null)
-                return new InstSecurityLinkedUser(principalId, userName);
+                return new InstUserAdapt(principalId, userName);
 
             linkedUser.UpdateLinkedDate();
             linkedUser.CheckIfUserIsPresentInSprox(sproxUser);
             return linkedUser;
         }
 
-        private InstSecurityLinkedUser ConstructOrUpdateLinkedUserForUpdateManager(string principalId, InstSecurityAdapt existingData)
+        private InstUserAdapt ConstructOrUpdateLinkedUserForUpdateManager(string principalId, InstSecurityAdapt existingData)
         {
             // Check if linkedUser's principalId is equal to the givenId(principalId).
             // If found -> We are changing the roles from User to Admin and vice-versa
             // If not found -> It must be a new user adding in
 
-            var linkedUser = existingData.LinkedUsers.Find(u => u.UserPrincipalId == principalId);
+            var linkedUser = existingData.Users.Find(u => u.PrincipalId == principalId);
 
             if (linkedUser != null )
             {
@@ -269,7 +274,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
                 return linkedUser;
             }
 
-            SproxUserInfo sproxUserInfo = MongoInstance.SproxUserInfo.Find(
+            SproxUserInfo sproxUserInfo = MongoCnn.SproxUserInfo.Find(
                     Builders<SproxUserInfo>.Filter.Eq(d => d.PrincipalId, principalId))
                     .FirstOrDefault();
 
@@ -277,7 +282,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
             var lastName = sproxUserInfo?.LastName;
             var userName = firstName + " " + lastName;
 
-            linkedUser = new InstSecurityLinkedUser(principalId, userName);
+            linkedUser = new InstUserAdapt(principalId, userName);
             linkedUser.CheckIfUserIsPresentInSprox();
 
             return linkedUser;
@@ -292,7 +297,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
         {
             var originalManager = GetByDeviceId(deviceId)?.OriginalManager;
 
-            MongoInstance.InstSecurityAdapt.UpdateOne(
+            MongoCnn.InstSecurityCollection.UpdateOne(
                 Builders<InstSecurityAdapt>.Filter.Eq(d => d.DeviceId, deviceId),
                 Builders<InstSecurityAdapt>.Update.Combine(
                     Builders<InstSecurityAdapt>.Update.Set(d => d.CurrentManager, originalManager),

@@ -4,6 +4,7 @@ using MongoDB.Bson;
 using MongoDB.Driver;
 using Brimerel.ICSCommon.Model.Inst;
 using Brimerel.ICSCommon.Util;
+using Brimerel.ICSCommon.Dal.Connection;
 
 namespace Brimerel.ICSCommon.Dal.MongoDal
 {
@@ -14,7 +15,10 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
         bool DeleteCustomEvent(string deviceId, string customEventName);
         void AddCustomEvent(string deviceId, List<LogbookCustomEvent> newCustomEventList, bool showDuplicateError = true);
     }
+}
 
+namespace Brimerel.ICSCommon.Dal.MongoDal.V2
+{
     public class InstSettingsDal : IInstSettingsDal
     {
         #region Get Operations
@@ -27,7 +31,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
         /// <returns></returns>
         public InstrumentSettings GetInstrumentSettingsByDeviceId(string deviceId)
         {
-            var result = MongoInstance.InstSettings.Find(
+            var result = MongoCnn.InstSettingsCollection.Find(
                 Builders<InstrumentSettings>.Filter.Eq(d => d.DeviceId, deviceId)
             ).FirstOrDefault();
 
@@ -49,10 +53,10 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
         public bool SetEnabledForLogbookCustomEvent(string deviceId, string customEventName, bool isEnabled)
         {
             //Modifies a field in the matching entry of an array field.
-            UpdateResult status = MongoInstance.InstSettings.UpdateOne(
+            UpdateResult status = MongoCnn.InstSettingsCollection.UpdateOne(
                 Builders<InstrumentSettings>.Filter.Eq(d => d.DeviceId, deviceId) &
-                Builders<InstrumentSettings>.Filter.Eq("LogbookCustomEvents.CustomEventName", customEventName),
-                Builders<InstrumentSettings>.Update.Set("LogbookCustomEvents.$.Enabled", isEnabled.ToString())
+                Builders<InstrumentSettings>.Filter.Eq("CustomEvents.Name", customEventName),
+                Builders<InstrumentSettings>.Update.Set("CustomEvents.$.IsEnabled", isEnabled)
             );
 
             if (status.ModifiedCount != 1)
@@ -71,9 +75,9 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
         /// <returns></returns>
         public bool DeleteCustomEvent(string deviceId, string customEventName)
         {
-            UpdateResult status = MongoInstance.InstSettings.UpdateOne(
+            UpdateResult status = MongoCnn.InstSettingsCollection.UpdateOne(
                 Builders<InstrumentSettings>.Filter.Eq(d => d.DeviceId, deviceId),
-                Builders<InstrumentSettings>.Update.PullFilter(f => f.LogbookCustomEvents, d => d.CustomEventName == customEventName)
+                Builders<InstrumentSettings>.Update.PullFilter(f => f.CustomEvents, d => d.Name == customEventName)
             );
 
             if (status.ModifiedCount != 1)
@@ -98,7 +102,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
             if (instSettings == null)
             {
                 //Create a new device log book for the instrument
-                MongoInstance.InstSettings.InsertOne(
+                MongoCnn.InstSettingsCollection.InsertOne(
                     new InstrumentSettings(deviceId, newCustomEventList)
                 );
                 return;
@@ -106,17 +110,17 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
 
             foreach (LogbookCustomEvent newCustomEvent in newCustomEventList)
             {
-                if(instSettings.LogbookCustomEvents.FirstOrDefault(d => d.CustomEventName == newCustomEvent.CustomEventName) != null)
+                if(instSettings.CustomEvents.FirstOrDefault(d => d.Name == newCustomEvent.Name) != null)
                 {
                     if (showDuplicateError)
                         throw new AppException(ErrorCodes.DuplicateCustomEvent,
                             "Custom Event with same name already exists.",
-                            $"Custom Name: {newCustomEvent.CustomEventName}");
+                            $"Custom Name: {newCustomEvent.Name}");
                     continue;
                 }
 
-                var update = Builders<InstrumentSettings>.Update.AddToSet(d => d.LogbookCustomEvents, newCustomEvent);
-                var result = MongoInstance.InstSettings.UpdateOne(filter, update);
+                var update = Builders<InstrumentSettings>.Update.AddToSet(d => d.CustomEvents, newCustomEvent);
+                var result = MongoCnn.InstSettingsCollection.UpdateOne(filter, update);
                 if (result.ModifiedCount != 1)
                 {
                     throw new AppException(ErrorCodes.DbSaveFailed);

@@ -5,6 +5,7 @@ using MongoDB.Bson;
 using MongoDB.Driver;
 using Brimerel.ICSCommon.Model.Inst;
 using Brimerel.ICSCommon.Util;
+using Brimerel.ICSCommon.Dal.Connection;
 
 namespace Brimerel.ICSCommon.Dal.MongoDal
 {
@@ -20,7 +21,10 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
         List<InstrumentEvent> GetEventsByDeviceId(string deviceId);
         List<string> GetDisplayNamesByDeviceIds(List<string> deviceIdList);
     }
+}
 
+namespace Brimerel.ICSCommon.Dal.MongoDal.V2
+{
     public class InstrumentEventsDal : IInstrumentEventsDal
     {
         /// <summary>
@@ -55,7 +59,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
                 }
             }
 
-            SortDefinition<InstrumentEvent> sortDefinition = Builders<InstrumentEvent>.Sort.Descending(f => f.RunDate);
+            SortDefinition<InstrumentEvent> sortDefinition = Builders<InstrumentEvent>.Sort.Descending(f => f.EventTimestamp);
             if (!string.IsNullOrEmpty(sort))
             {
                 try
@@ -72,7 +76,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
             if (skip == null)
             {
                 result = new InstrumentEventsWithActivity(deviceId);
-                result.EventList = MongoInstance.InstrumentEvent.Find(filterResult)
+                result.InstrumentEvents = MongoCnn.InstEventCollection.Find(filterResult)
                     .Sort(sortDefinition)
                     .Limit(limit)
                     .ToList();
@@ -84,9 +88,9 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
             {
                 result = new InstrumentEventsWithActivity(deviceId);
                 //Get Total number of events filtered
-                result.FilteredRecordCount = MongoInstance.InstrumentEvent.Count(filterResult);
+                result.FilteredRecordCount = MongoCnn.InstEventCollection.Count(filterResult);
 
-                result.EventList = MongoInstance.InstrumentEvent.Find(filterResult)
+                result.InstrumentEvents = MongoCnn.InstEventCollection.Find(filterResult)
                     .Sort(sortDefinition)
                     .Skip(skip)
                     .Limit(limit)
@@ -123,7 +127,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
                 }
             }
             
-            long result = MongoInstance.InstrumentEvent.Count(filterResult);
+            long result = MongoCnn.InstEventCollection.Count(filterResult);
 
             return result;
         }
@@ -135,9 +139,9 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
         /// <returns></returns>
         public List<InstrumentEvent> GetRecentEventsByDeviceId(string deviceId)
         {
-            var result = MongoInstance.InstrumentEvent.Find(
+            var result = MongoCnn.InstEventCollection.Find(
                     Builders<InstrumentEvent>.Filter.Eq(d => d.DeviceId, deviceId))
-                .Sort(Builders<InstrumentEvent>.Sort.Descending(f => f.RunDate))
+                .Sort(Builders<InstrumentEvent>.Sort.Descending(f => f.EventTimestamp))
                 .Limit(10)
                 .ToList();
             return result;
@@ -152,9 +156,9 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
         /// <returns></returns>
         public InstrumentEvent GetBySequenceId(string deviceId, string sequenceId)
         {
-            var result = MongoInstance.InstrumentEvent.Find(
+            var result = MongoCnn.InstEventCollection.Find(
                 Builders<InstrumentEvent>.Filter.Eq(d => d.DeviceId, deviceId) &
-                Builders<InstrumentEvent>.Filter.Eq(d => d.SequenceId, sequenceId)
+                Builders<InstrumentEvent>.Filter.Eq(d => d.DetailSequenceActivity.SequenceId, sequenceId)
             ).FirstOrDefault();
             return result;
         }
@@ -170,7 +174,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
                 return;
             }
 
-            MongoInstance.InstrumentEvent.InsertOne(instEvent);
+            MongoCnn.InstEventCollection.InsertOne(instEvent);
         }
 
         /// <summary>
@@ -181,8 +185,8 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
         {
             UpdateOptions opts = new UpdateOptions {IsUpsert = true};
             //Using InsertOrUpdate, insert the event
-            var result = MongoInstance.InstrumentEvent.ReplaceOne(
-                Builders<InstrumentEvent>.Filter.Eq(d => d.SequenceId, instEvent.SequenceId) &
+            var result = MongoCnn.InstEventCollection.ReplaceOne(
+                Builders<InstrumentEvent>.Filter.Eq(d => d.DetailSequenceActivity.SequenceId, instEvent.DetailSequenceActivity.SequenceId) &
                 Builders<InstrumentEvent>.Filter.Eq(d => d.DeviceId, instEvent.DeviceId),
                 instEvent,
                 opts);
@@ -199,15 +203,15 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
             var builder = Builders<InstrumentEvent>.Filter;
             var filter = builder.Eq(f => f.DeviceId, deviceId);
 
-            var sort = Builders<InstrumentEvent>.Sort.Descending(f => f.RunDate);
+            var sort = Builders<InstrumentEvent>.Sort.Descending(f => f.EventTimestamp);
             var events =
-                MongoInstance.InstrumentEvent.Find(filter)
+                MongoCnn.InstEventCollection.Find(filter)
                     .Sort(sort)
                     .ToList();
             EventSearchSummary res = new EventSearchSummary();
             for (int i = 0; i < events.Count; i++)
             {
-                res.AddEventType(events[i].EventType);
+                res.AddEventType(events[i].EventCategory);
             }
 
             return res;
@@ -220,7 +224,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
         /// <returns></returns>
         public List<InstrumentEvent> GetEventsByDeviceId(string deviceId)
         {
-            List<InstrumentEvent> result = MongoInstance.InstrumentEvent.Find(
+            List<InstrumentEvent> result = MongoCnn.InstEventCollection.Find(
                 Builders<InstrumentEvent>.Filter.Eq(
                     d => d.DeviceId, deviceId)
             ).ToList();
@@ -238,7 +242,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
 
             var builder = Builders<InstrumentInfo>.Filter; //field search
             var filter = builder.In(f => f.DeviceId, deviceIdList);
-            var result = MongoInstance.Instrument.Find(filter).SortByDescending(f => f.LastSeenTimeStamp).Project(f=>f.DisplayName).ToList();
+            var result = MongoCnn.InstInfoCollection.Find(filter).SortByDescending(f => f.InstrumentStatusLastUpdated).Project(f=>f.AcquisitionStationName).ToList();
 
             return result;
         }
