@@ -27,9 +27,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
 
 		public void Insert(List<AppSecurity> appSecurity)
 		{
-			// The insert task is not awaited, so the documents may not be written when this
-			// returns, and its failures are not seen here.
-			MongoCnn.AppSecurity.InsertManyAsync(appSecurity);
+			MongoCnn.AppSecurity.InsertMany(appSecurity);
 		}
 	}
 }

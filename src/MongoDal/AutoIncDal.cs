@@ -34,9 +34,8 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
 			var rec = MongoCnn.AutoIncColl.FindOneAndUpdate(filter, update, options);
 			if (rec == null)
 			{
-				// A new counter was created holding reserveCount, so returning 1 is right only for
-				// a reservation of one.
-				return 1;
+				// A new counter was created holding reserveCount, the last id of the first block.
+				return reserveCount;
 			}
 			else
 			{

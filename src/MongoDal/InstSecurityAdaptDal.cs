@@ -55,11 +55,11 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
 
 
         /// <summary>
-        /// Only DeviceId filters here; principalId does not narrow the result.
+        /// The device's record only where principalId is one of its users; null otherwise.
         /// </summary>
         public InstSecurityAdapt GetByDeviceIdAndHasPrincipalId(string deviceId, string principalId)
         {
-            return MongoCnn.InstSecurityCollection.Find(m => m.DeviceId == deviceId).FirstOrDefault();
+            return MongoCnn.InstSecurityCollection.Find(m => m.DeviceId == deviceId && m.Users.Any(u => u.PrincipalId == principalId)).FirstOrDefault();
         }
 
 

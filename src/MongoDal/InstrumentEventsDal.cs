@@ -34,7 +34,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
                                                                            "completedtime"
                                                                        };
 
-            public const string EventValue = "EventValue";
+            public const string EventValue = "eventvalue";
 
             public const string EventTime = "EventTime";
 
