@@ -184,6 +184,9 @@ namespace Brimerel.ICSCommon.Dal.MongoDal.V2
         public void InsertOrUpdate(InstrumentEvent instEvent)
         {
             UpdateOptions opts = new UpdateOptions {IsUpsert = true};
+            //The replacement must carry the stored id (or a new one), since _id can't change or be null twice
+            instEvent.Id = instEvent.Id ?? GetBySequenceId(instEvent.DeviceId, instEvent.DetailSequenceActivity.SequenceId)?.Id
+                ?? ObjectId.GenerateNewId().ToString();
             //Using InsertOrUpdate, insert the event
             var result = MongoCnn.InstEventCollection.ReplaceOne(
                 Builders<InstrumentEvent>.Filter.Eq(d => d.DetailSequenceActivity.SequenceId, instEvent.DetailSequenceActivity.SequenceId) &

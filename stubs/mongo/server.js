@@ -90,6 +90,9 @@ function updateFirst(docs, query, update, upsert, arrayFilters) {
     mingoUpdateOne(single, {}, update, { arrayFilters });
     docs[index] = single[0];
   } else {
+    if (update._id !== undefined && keyOf(update._id) !== keyOf(before._id)) {
+      throw new CommandError(66, 'ImmutableField', "Performing an update on the path '_id' would modify the immutable field '_id'");
+    }
     docs[index] = withId(update, before._id);
   }
   return { matched: 1, modified: keyOf(docs[index]) === beforeKey ? 0 : 1, before, after: docs[index] };
@@ -153,34 +156,35 @@ const commands = {
   },
 
   update(db, cmd) {
-    let n = 0;
-    let nModified = 0;
+    const reply = { n: 0, nModified: 0, ok: 1 };
     const upserted = [];
+    const writeErrors = [];
     for (const [index, u] of (cmd.updates || []).entries()) {
       const docs = collection(db, cmd.update, u.upsert);
       if (!docs) continue;
-      if (u.multi) {
+      try {
         const test = matcher(u.q);
-        for (let i = 0; i < docs.length; i++) {
-          if (!test.test(docs[i])) continue;
-          const r = updateFirst([docs[i]], {}, u.u, false, u.arrayFilters);
-          docs[i] = r.after;
-          n++;
-          nModified += r.modified;
+        const targets = u.multi ? docs.filter((d) => test.test(d)) : [];
+        for (const doc of targets) {
+          const r = updateFirst(docs, { _id: doc._id }, u.u, false, u.arrayFilters);
+          reply.n++;
+          reply.nModified += r.modified;
         }
-        if (n === 0 && u.upsert) {
-          const r = updateFirst(docs, u.q, u.u, true, u.arrayFilters);
-          upserted.push({ index, _id: r.upsertedId });
-          n++;
+        if (!targets.length) {
+          const r = updateFirst(docs, u.q, u.u, u.upsert, u.arrayFilters);
+          if (r.upsertedId !== undefined) upserted.push({ index, _id: r.upsertedId });
+          reply.n += r.matched + (r.upsertedId !== undefined ? 1 : 0);
+          reply.nModified += r.modified;
         }
-      } else {
-        const r = updateFirst(docs, u.q, u.u, u.upsert, u.arrayFilters);
-        if (r.upsertedId !== undefined) upserted.push({ index, _id: r.upsertedId });
-        n += r.matched + (r.upsertedId !== undefined ? 1 : 0);
-        nModified += r.modified;
+      } catch (e) {
+        if (!(e instanceof CommandError)) throw e;
+        writeErrors.push({ index, code: e.code, errmsg: e.message });
+        if (cmd.ordered !== false) break;
       }
     }
-    return upserted.length ? { n, nModified, upserted, ok: 1 } : { n, nModified, ok: 1 };
+    if (upserted.length) reply.upserted = upserted;
+    if (writeErrors.length) reply.writeErrors = writeErrors;
+    return reply;
   },
 
   delete(db, cmd) {
