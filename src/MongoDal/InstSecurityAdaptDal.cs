@@ -4,6 +4,7 @@ using System.Linq;
 using System.Security.Cryptography;
 
 using MongoDB.Driver;
+using MongoDB.Driver.Linq;
 
 using Brimerel.ICSCommon.Dal.Connection;
 using Brimerel.ICSCommon.Model.Security;
@@ -205,9 +206,9 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
                 x.DeviceId == deviceId && x.Users.Any(i => i.PrincipalId == principalId)
             );
 
-            // Index -1 becomes the positional $ operator, so the set hits the user element matched
+            // FirstMatchingElement becomes the positional $ operator, so the set hits the user element matched
             // by the filter's Any clause.
-            var update = Builders<InstSecurityAdapt>.Update.Set(x => x.Users[-1].UserRole, role);
+            var update = Builders<InstSecurityAdapt>.Update.Set(x => x.Users.FirstMatchingElement().UserRole, role);
             var result = MongoCnn.InstSecurityCollection.UpdateOneAsync(filter, update).Result;
 
             return true;

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using MongoDB.Driver;
+using MongoDB.Driver.Linq;
 using Brimerel.ICSCommon.Dal.Connection;
 using Brimerel.ICSCommon.Model.Inst;
 
@@ -90,13 +91,13 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
                 var filter = Builders<InstrumentNotifySettings>
                     .Filter.And(Builders<InstrumentNotifySettings>.Filter.Where(x => x.DeviceId == deviceId),
                     Builders<InstrumentNotifySettings>.Filter.ElemMatch(x => x.Settings, x => x.Email.ToLower() == setting.Email.ToLower()));
-                // Index -1 becomes the positional "$" operator, so only the first entry matching
+                // FirstMatchingElement becomes the positional "$" operator, so only the first entry matching
                 // the filter is changed; other fields of that entry are left as they are.
                 var update = Builders<InstrumentNotifySettings>.Update
-                                .Set(m => m.Settings[-1].ErrorEvent, setting.ErrorEvent)
-                                .Set(m => m.Settings[-1].SequenceCompleteEvent, setting.SequenceCompleteEvent)
-                                .Set(m => m.Settings[-1].ServiceBundleCompleteEvent, setting.ServiceBundleCompleteEvent)
-                                .Set(m => m.Settings[-1].ServiceBundleErrorEvent, setting.ServiceBundleErrorEvent);
+                                .Set(m => m.Settings.FirstMatchingElement().ErrorEvent, setting.ErrorEvent)
+                                .Set(m => m.Settings.FirstMatchingElement().SequenceCompleteEvent, setting.SequenceCompleteEvent)
+                                .Set(m => m.Settings.FirstMatchingElement().ServiceBundleCompleteEvent, setting.ServiceBundleCompleteEvent)
+                                .Set(m => m.Settings.FirstMatchingElement().ServiceBundleErrorEvent, setting.ServiceBundleErrorEvent);
 
                 // If no entry has this Email the filter matches nothing and no entry is added.
                 MongoCnn.InstNotifySettingsCollection.UpdateOne(filter, update);
