@@ -213,10 +213,13 @@ namespace Brimerel.ICSCommon.Dal.MongoDal.V2
             InstUserAdapt oldUserInfo = ConstructOrUpdateLinkedUserForUpdateManager(principalId, existingData);
 
             var newUserInfo = existingData.Users.Find(u => u.PrincipalId == principalId);
+            //Push and pull on the same array can't share one update
+            MongoCnn.InstSecurityCollection.UpdateOne(
+                Builders<InstSecurityAdapt>.Filter.Eq(d => d.DeviceId, deviceId),
+                Builders<InstSecurityAdapt>.Update.Push(d => d.Users, oldUserInfo));
             var result = MongoCnn.InstSecurityCollection.UpdateOne(
                 Builders<InstSecurityAdapt>.Filter.Eq(d => d.DeviceId, deviceId),
                 Builders<InstSecurityAdapt>.Update.Combine(
-                    Builders<InstSecurityAdapt>.Update.Push(d => d.Users, oldUserInfo),
                     Builders<InstSecurityAdapt>.Update.PullFilter(s => s.Users, u => u.PrincipalId == principalId),
                     Builders<InstSecurityAdapt>.Update.Set(d => d.CurrentManager, newUserInfo))
             );
