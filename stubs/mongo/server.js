@@ -65,29 +65,32 @@ function withId(doc, id) {
   return { _id: id !== undefined ? id : (_id !== undefined ? _id : new ObjectId()), ...rest };
 }
 
-// Applies one update to the first document that matches, or inserts on upsert.
-// Returns { matched, modified, upsertedId, before, after }.
-function updateFirst(docs, query, update, upsert, arrayFilters) {
-  const test = matcher(query);
-  const index = docs.findIndex((d) => test.test(d));
-  if (index < 0) {
-    if (!upsert) return { matched: 0, modified: 0 };
-    let doc;
-    if (isOperatorUpdate(update)) {
-      const seed = [seedFromQuery(query)];
-      mingoUpdateOne(seed, {}, update, { arrayFilters });
-      doc = withId(seed[0]);
-    } else {
-      doc = withId(update, seedFromQuery(query)._id);
+// MongoDB sets several fields of one positional element ('a.$.x', 'a.$.y') in one update, where
+// mingo sees a conflict; such fields after the first are applied one at a time.
+function splitPositional(update) {
+  const first = {};
+  const rest = [];
+  const roots = new Set();
+  for (const [op, fields] of Object.entries(update)) {
+    for (const [path, value] of Object.entries(fields)) {
+      const root = path.includes('.$') ? path.slice(0, path.indexOf('.$')) : null;
+      if (root !== null && roots.has(root)) rest.push({ [op]: { [path]: value } });
+      else (first[op] ||= {})[path] = value;
+      if (root !== null) roots.add(root);
     }
-    insertOne(docs, doc);
-    return { matched: 0, modified: 0, upsertedId: doc._id, after: doc };
   }
-  const before = docs[index];
-  const beforeKey = keyOf(before);
+  return [first, ...rest];
+}
+
+// Applies an update to docs[index], which matches query (positional $ needs the query).
+// Returns { matched, modified, before, after }.
+function applyUpdate(docs, index, query, update, arrayFilters) {
+  const before = deserialize(serialize(docs[index]));
   if (isOperatorUpdate(update) || Array.isArray(update)) {
-    const single = [before];
-    mingoUpdateOne(single, {}, update, { arrayFilters });
+    const single = [docs[index]];
+    for (const part of Array.isArray(update) ? [update] : splitPositional(update)) {
+      mingoUpdateOne(single, query || {}, part, { arrayFilters });
+    }
     docs[index] = single[0];
   } else {
     if (update._id !== undefined && keyOf(update._id) !== keyOf(before._id)) {
@@ -95,7 +98,21 @@ function updateFirst(docs, query, update, upsert, arrayFilters) {
     }
     docs[index] = withId(update, before._id);
   }
-  return { matched: 1, modified: keyOf(docs[index]) === beforeKey ? 0 : 1, before, after: docs[index] };
+  return { matched: 1, modified: keyOf(docs[index]) === keyOf(before) ? 0 : 1, before, after: docs[index] };
+}
+
+// Inserts the document that an upsert makes from its query and update.
+function upsertDoc(docs, query, update, arrayFilters) {
+  let doc;
+  if (isOperatorUpdate(update)) {
+    const seed = [seedFromQuery(query)];
+    mingoUpdateOne(seed, {}, update, { arrayFilters });
+    doc = withId(seed[0]);
+  } else {
+    doc = withId(update, seedFromQuery(query)._id);
+  }
+  insertOne(docs, doc);
+  return { matched: 0, modified: 0, upsertedId: doc._id, after: doc };
 }
 
 function insertOne(docs, doc) {
@@ -164,17 +181,15 @@ const commands = {
       if (!docs) continue;
       try {
         const test = matcher(u.q);
-        const targets = u.multi ? docs.filter((d) => test.test(d)) : [];
-        for (const doc of targets) {
-          const r = updateFirst(docs, { _id: doc._id }, u.u, false, u.arrayFilters);
+        const targets = [];
+        docs.forEach((d, i) => test.test(d) && targets.push(i));
+        for (const i of u.multi ? targets : targets.slice(0, 1)) {
+          reply.nModified += applyUpdate(docs, i, u.q, u.u, u.arrayFilters).modified;
           reply.n++;
-          reply.nModified += r.modified;
         }
-        if (!targets.length) {
-          const r = updateFirst(docs, u.q, u.u, u.upsert, u.arrayFilters);
-          if (r.upsertedId !== undefined) upserted.push({ index, _id: r.upsertedId });
-          reply.n += r.matched + (r.upsertedId !== undefined ? 1 : 0);
-          reply.nModified += r.modified;
+        if (!targets.length && u.upsert) {
+          upserted.push({ index, _id: upsertDoc(docs, u.q, u.u, u.arrayFilters).upsertedId });
+          reply.n++;
         }
       } catch (e) {
         if (!(e instanceof CommandError)) throw e;
@@ -210,8 +225,9 @@ const commands = {
       if (found) docs.splice(docs.indexOf(found), 1);
       return { lastErrorObject: { n: found ? 1 : 0 }, value: found || null, ok: 1 };
     }
-    const query = found ? { _id: found._id } : cmd.query;
-    const r = updateFirst(docs, query, cmd.update, cmd.upsert, cmd.arrayFilters);
+    let r = { matched: 0 };
+    if (found) r = applyUpdate(docs, docs.indexOf(found), cmd.query, cmd.update, cmd.arrayFilters);
+    else if (cmd.upsert) r = upsertDoc(docs, cmd.query, cmd.update, cmd.arrayFilters);
     const lastErrorObject = { n: r.matched || (r.upsertedId !== undefined ? 1 : 0), updatedExisting: r.matched === 1 };
     if (r.upsertedId !== undefined) lastErrorObject.upserted = r.upsertedId;
     let value = cmd.new ? r.after : r.before;
