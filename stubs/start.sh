@@ -18,7 +18,7 @@ if ! port_open 27017; then
 fi
 if ! port_open 4568; then
   rm -rf "$here/logs/s3data"
-  nohup node node_modules/.bin/s3rver -d "$here/logs/s3data" -a localhost -p 4568 --configure-bucket "$bucket" >logs/s3rver.log 2>&1 &
+  nohup node node_modules/.bin/s3rver -d "$here/logs/s3data" -a localhost -p 4568 --allow-mismatched-signatures --configure-bucket "$bucket" >logs/s3rver.log 2>&1 &
   echo $! >logs/s3rver.pid
 fi
 for _ in $(seq 1 100); do
