@@ -6,7 +6,6 @@ namespace Brimerel.ICSCommon.Model.Inst
     public class InstCommand
     {
         public string CommandName { get; set; }
-        public CommandData CommandData { get; set; }
     }
 
     [SerializedToDb]

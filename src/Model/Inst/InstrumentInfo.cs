@@ -55,13 +55,11 @@ namespace Brimerel.ICSCommon.Model.Inst
     [SerializedToDb]
     public class AcqQueue
     {
-        public List<AcqQueueSequence> Sequences { get; set; }
     }
 
     [SerializedToDb]
     public class AcqQueueSequence
     {
-        public List<AcqQueueSample> Samples { get; set; }
     }
 
     [SerializedToDb]
