@@ -187,9 +187,10 @@ namespace Brimerel.ICSCommon.Dal.Tests
             var date = new DateTime(2026, 3, 1, 0, 0, 0, DateTimeKind.Utc);
             dal.InsertOrUpdateCloudConnHistory(new InstConnectivityHistory { DeviceId = id, Date = date });
             var first = dal.GetByDeviceIdAndDate(id, date);
-            dal.InsertOrUpdateCloudConnHistory(new InstConnectivityHistory { Id = first.Id, DeviceId = id, Date = date });
+            dal.InsertOrUpdateCloudConnHistory(new InstConnectivityHistory { DeviceId = id, Date = date });
 
             Assert.Equal(1, MongoCnn.InstConnectivityHistory.CountDocuments(h => h.DeviceId == id));
+            Assert.Equal(first.Id, dal.GetByDeviceIdAndDate(id, date).Id);
             Assert.Null(dal.GetByDeviceIdAndDate(id, date.AddDays(1)));
         }
 

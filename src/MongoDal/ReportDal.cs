@@ -32,10 +32,11 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
         public void InsertOrUpdateCloudConnHistory(InstConnectivityHistory instConnectivityHistory)
         {
             // An Id is needed before ReplaceOne; if a record for this device and date already
-            // exists, its stored Id is kept and this new one is not applied.
+            // exists, its stored Id is kept, else a new one is made.
             if (instConnectivityHistory.Id == null)
             {
-                instConnectivityHistory.Id = ObjectId.GenerateNewId().ToString();
+                instConnectivityHistory.Id = GetByDeviceIdAndDate(instConnectivityHistory.DeviceId, instConnectivityHistory.Date)?.Id
+                    ?? ObjectId.GenerateNewId().ToString();
             }
             var filter = Builders<InstConnectivityHistory>
                 .Filter.And(Builders<InstConnectivityHistory>.Filter.Eq(m => m.DeviceId, instConnectivityHistory.DeviceId),
