@@ -75,6 +75,7 @@ namespace Brimerel.ICSCommon.Dal.Tests
             Assert.Equal(new[] { "Beta run" }, Names("submittedby:equals:bob"));
             Assert.Equal(new[] { "Alpha run" }, Names("sequencename:startswith:al,status:endswith:ted"));
             Assert.Equal(new[] { "Beta run" }, Names("EventValue:contains:beta"));
+            Assert.Equal(new[] { "Alpha run" }, Names("EventValue:notcontains:beta"));
             Assert.Empty(Names("sequencename:contains:a.p"));
         }
 
@@ -83,6 +84,7 @@ namespace Brimerel.ICSCommon.Dal.Tests
         {
             Assert.Equal(new[] { "Alpha run" }, Names("completedstatus:contains:error"));
             Assert.Equal(new[] { "Beta run", "Alpha run" }, Names("completedstatus:equals:success"));
+            Assert.Empty(Names("completedstatus:notcontains:success"));
         }
 
         [Fact]
@@ -109,6 +111,7 @@ namespace Brimerel.ICSCommon.Dal.Tests
         [Fact]
         public void ProcessingTimeIsFilteredInMemoryBeforeTotalsAndCount()
         {
+            _dal.InsertEvent(new InstrumentEvent { DeviceId = _deviceId, EventCategory = EventCategory.Sequence });
             var result = _dal.GetByDeviceIdPaged(_deviceId, null, "totalprocessingtimeseconds:greaterthan:300", 0, 10);
 
             Assert.Equal("Alpha run", result.InstrumentEvents.Single().DetailSequenceActivity.SequenceName);

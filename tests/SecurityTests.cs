@@ -88,6 +88,8 @@ namespace Brimerel.ICSCommon.Dal.Tests
             dal.Insert(rec);
 
             Assert.True(dal.ModifyUserRole(rec.DeviceId, "bob", "admin"));
+            Assert.False(dal.ModifyUserRole(rec.DeviceId, "bob", "owner"));
+            Assert.False(dal.ModifyUserRole(rec.DeviceId, "carl", "admin"));
             Assert.Equal(new[] { InstIconUserRole.User, InstIconUserRole.Admin }, dal.GetByDeviceId(rec.DeviceId).Users.Select(u => u.UserRole));
 
             dal.MoveToArchive(rec.DeviceId, "sold");
@@ -141,10 +143,17 @@ namespace Brimerel.ICSCommon.Dal.Tests
             Assert.True(dal.ModifyUserRole(rec.DeviceId, "bob", "Admin"));
             var stored = dal.GetByDeviceId(rec.DeviceId);
             Assert.Equal("bob", stored.CurrentManager.PrincipalId);
-            Assert.Equal(new[] { "ann" }, stored.Users.Select(u => u.PrincipalId));
+            Assert.Equal(new[] { "ann", "carl" }, stored.Users.Select(u => u.PrincipalId));
 
             Assert.True(dal.RemoveUser(rec.DeviceId, "ann"));
-            Assert.Empty(dal.GetByDeviceId(rec.DeviceId).Users);
+            Assert.Equal(new[] { "carl" }, dal.GetByDeviceId(rec.DeviceId).Users.Select(u => u.PrincipalId));
+
+            var other = Record("ann");
+            other.CurrentManager = new InstUserAdapt("carl", "Carl");
+            other.OriginalManager = new InstUserAdapt("dora", "Dora");
+            dal.Insert(other);
+            Assert.True(dal.ModifyUserRole(other.DeviceId, "dora", "Admin"));
+            Assert.Equal("dora", dal.GetByDeviceId(other.DeviceId).CurrentManager.PrincipalId);
         }
 
         [Fact]
@@ -155,11 +164,13 @@ namespace Brimerel.ICSCommon.Dal.Tests
             rec.OriginalManager = new InstUserAdapt("dora", "Dora");
             dal.Insert(rec);
 
+            Assert.False(dal.ModifyUserRole(rec.DeviceId, "dora", "Admin"));
             Assert.False(dal.ValidateInstToken(rec.DeviceId, "other", "dora"));
             Assert.True(dal.ValidateInstToken(rec.DeviceId, "token", "dora"));
             var stored = dal.GetByDeviceId(rec.DeviceId);
             Assert.Equal("dora", stored.CurrentManager.PrincipalId);
             Assert.Null(stored.OriginalManager);
+            Assert.False(dal.ModifyUserRole(rec.DeviceId, "eve", "Admin"));
             Assert.False(dal.ValidateInstToken(Db.NewId("none"), "token", "dora"));
 
             dal.MoveToArchive(rec.DeviceId, "gone");

@@ -147,6 +147,8 @@ namespace Brimerel.ICSCommon.Dal.Tests
             dal.RemoveUserFromNotifySetting(id, "ann@x.org");
             Assert.False(dal.CheckUserEntryForDevice(id, "ann@x.org"));
             Assert.Equal(1, dal.GetNotifySettingsCount(id));
+            dal.UpdateUserNotifySetting(id, new UserNotificationSetting { Email = "dan@x.org", ErrorEvent = true });
+            Assert.True(dal.GetNotifySettingsByDeviceId(id).Settings.Single(s => s.Email == "dan@x.org").ErrorEvent);
 
             var other = Db.NewId("notify");
             dal.UpdateUserNotifySetting(other, new UserNotificationSetting { Email = "carl@x.org", SequenceCompleteEvent = true });

@@ -72,7 +72,10 @@ namespace Brimerel.ICSCommon.Dal.MongoDal.V2
 
             InstUserAdapt linkedUser = ConstructOrUpdateLinkedUser(principalId, userName, existingData);
 
-            //#1. Updating the current instrument.    
+            //#1. Updating the current instrument; an already linked user's old entry is pulled first.
+            MongoCnn.InstSecurityCollection.UpdateOne(
+                Builders<InstSecurityAdapt>.Filter.Eq(d => d.DeviceId, deviceId),
+                Builders<InstSecurityAdapt>.Update.PullFilter(d => d.Users, u => u.PrincipalId == principalId));
             MongoCnn.InstSecurityCollection.UpdateOne(
                 Builders<InstSecurityAdapt>.Filter.Eq(d => d.DeviceId, deviceId),
                 Builders<InstSecurityAdapt>.Update.Combine(
@@ -205,14 +208,15 @@ namespace Brimerel.ICSCommon.Dal.MongoDal.V2
             var existingData = GetByDeviceId(deviceId);
             //this implies that we are demoting someone who is not admin...so no-op is okay.
             if (existingData == null || 
-                existingData.CurrentManager.PrincipalId == null ||
+                existingData.CurrentManager?.PrincipalId == null ||
                 (existingData.CurrentManager.PrincipalId != principalId 
-                && existingData.OriginalManager.PrincipalId != principalId))
+                && existingData.OriginalManager?.PrincipalId != principalId))
                 return false;
 
-            InstUserAdapt oldUserInfo = ConstructOrUpdateLinkedUserForUpdateManager(principalId, existingData);
+            InstUserAdapt oldUserInfo = ConstructOrUpdateLinkedUserForUpdateManager(existingData.CurrentManager.PrincipalId, existingData);
 
-            var newUserInfo = existingData.Users.Find(u => u.PrincipalId == principalId);
+            var newUserInfo = existingData.Users?.Find(u => u.PrincipalId == principalId)
+                ?? (existingData.CurrentManager.PrincipalId == principalId ? existingData.CurrentManager : existingData.OriginalManager);
             //Push and pull on the same array can't share one update
             MongoCnn.InstSecurityCollection.UpdateOne(
                 Builders<InstSecurityAdapt>.Filter.Eq(d => d.DeviceId, deviceId),
@@ -251,7 +255,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal.V2
                 userName = firstName + " " + lastName;
             }
 
-            var linkedUser = existingData.Users.FirstOrDefault(u => u.PrincipalId == principalId);
+            var linkedUser = existingData?.Users?.FirstOrDefault(u => u.PrincipalId == principalId);
             if (linkedUser == null)
                 return new InstUserAdapt(principalId, userName);
 
@@ -266,7 +270,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal.V2
             // If found -> We are changing the roles from User to Admin and vice-versa
             // If not found -> It must be a new user adding in
 
-            var linkedUser = existingData.Users.Find(u => u.PrincipalId == principalId);
+            var linkedUser = existingData.Users?.Find(u => u.PrincipalId == principalId);
 
             if (linkedUser != null )
             {

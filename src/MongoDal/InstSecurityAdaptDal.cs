@@ -194,13 +194,14 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
         }
 
         /// <summary>
-        /// An unparsable role leaves role at the enum's default value, and the method returns true
-        /// whatever the update matched.
+        /// False when the role is not one of InstIconUserRole's names, or the principal is not
+        /// linked to the device.
         /// </summary>
         public bool ModifyUserRole(string deviceId, string principalId, string newRole)
         {
             InstIconUserRole role;
-            Enum.TryParse(newRole, true, out role);
+            if (!Enum.TryParse(newRole, true, out role))
+                return false;
 
             var filter = Builders<InstSecurityAdapt>.Filter.Where(x =>
                 x.DeviceId == deviceId && x.Users.Any(i => i.PrincipalId == principalId)
@@ -211,7 +212,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
             var update = Builders<InstSecurityAdapt>.Update.Set(x => x.Users.FirstMatchingElement().UserRole, role);
             var result = MongoCnn.InstSecurityCollection.UpdateOneAsync(filter, update).Result;
 
-            return true;
+            return result.MatchedCount > 0;
         }
 
 

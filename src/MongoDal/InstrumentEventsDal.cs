@@ -147,9 +147,9 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
                 }
                 else
                 {
-                    // Paging happens in memory after all matches are loaded. Skip and limit each
-                    // default to 0, so a call that gives only skip returns no rows.
-                    paginatedData = aggregateInstEvents.ToList().Skip(skip.GetValueOrDefault()).ToList().Take(limit.GetValueOrDefault()).ToList();
+                    // Paging happens in memory after all matches are loaded. Skip defaults to 0, and
+                    // a call that gives only skip returns every row after it.
+                    paginatedData = aggregateInstEvents.ToList().Skip(skip.GetValueOrDefault()).ToList().Take(limit.GetValueOrDefault(int.MaxValue)).ToList();
                 }
 
                 instEventWithActivity.InstrumentEvents = paginatedData.ToList();
@@ -165,7 +165,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
                 }
                 else
                 {
-                    paginatedData = finalFilteredList.ToList().Skip(skip.GetValueOrDefault()).ToList().Take(limit.GetValueOrDefault()).ToList();
+                    paginatedData = finalFilteredList.ToList().Skip(skip.GetValueOrDefault()).ToList().Take(limit.GetValueOrDefault(int.MaxValue)).ToList();
                 }
 
                 instEventWithActivity.InstrumentEvents = paginatedData.ToList();
@@ -242,14 +242,14 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
                             finalfilteredList =
                                 initialFilteredList.Where(
                                         x =>
-                                            x.DetailSequenceActivity.TotalProcessingTimeSeconds <
+                                            x.DetailSequenceActivity?.TotalProcessingTimeSeconds <
                                             System.Convert.ToInt64(fieldValue)).ToList();
                             break;
                         case "greaterthan":
                             finalfilteredList =
                                 initialFilteredList.Where(
                                         x =>
-                                            x.DetailSequenceActivity.TotalProcessingTimeSeconds >
+                                            x.DetailSequenceActivity?.TotalProcessingTimeSeconds >
                                             System.Convert.ToInt64(fieldValue)).ToList();
                             break;
                         default:
@@ -687,6 +687,16 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
                                         break;
                                     case FieldNames.Status:
                                         filterDef &= filterBuilder.Not(filterBuilder.Regex(e => e.DetailSequenceActivity.Status, 
+                                                                                           new BsonRegularExpression(".*" + fieldValue + ".*", "i")));
+
+                                        break;
+                                    case FieldNames.CompletedStatus:
+                                        filterDef &= filterBuilder.Not(filterBuilder.Regex(e => e.DetailSequenceActivity.CompletedStatus, 
+                                                                                           new BsonRegularExpression(".*" + fieldValue + ".*", "i")));
+
+                                        break;
+                                    case FieldNames.EventValue:
+                                        filterDef &= filterBuilder.Not(filterBuilder.Regex(e => e.EventSummary, 
                                                                                            new BsonRegularExpression(".*" + fieldValue + ".*", "i")));
 
                                         break;

@@ -62,9 +62,8 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
 
         public bool GetAlmanacState(string deviceId)
         {
-            // Throws NullReferenceException when no document has this device id, since
-            // FirstOrDefault returns null before IsAlmanacEnabled is read.
-            return MongoCnn.InstInfoCollection.Find(m => m.DeviceId == deviceId).FirstOrDefault().IsAlmanacEnabled;
+            // False when no document has this device id.
+            return MongoCnn.InstInfoCollection.Find(m => m.DeviceId == deviceId).FirstOrDefault()?.IsAlmanacEnabled ?? false;
         }
 
         public InstTimeZoneInfo GetTimezoneByDeviceId(string deviceId)

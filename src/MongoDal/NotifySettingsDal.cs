@@ -82,7 +82,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
         public void UpdateUserNotifySetting(string deviceId, UserNotificationSetting setting)
         {
             // A document with an empty list still yields a count of 0, so the update branch is
-            // taken and its element match finds nothing.
+            // taken and its element match finds nothing; the setting is then appended.
             var count = GetNotifySettingsCount(deviceId);
             if (count.HasValue)
             {
@@ -99,8 +99,12 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
                                 .Set(m => m.Settings.FirstMatchingElement().ServiceBundleCompleteEvent, setting.ServiceBundleCompleteEvent)
                                 .Set(m => m.Settings.FirstMatchingElement().ServiceBundleErrorEvent, setting.ServiceBundleErrorEvent);
 
-                // If no entry has this Email the filter matches nothing and no entry is added.
-                MongoCnn.InstNotifySettingsCollection.UpdateOne(filter, update);
+                // If no entry has this Email the filter matches nothing, and the setting is appended
+                // as a new entry.
+                if (MongoCnn.InstNotifySettingsCollection.UpdateOne(filter, update).MatchedCount == 0)
+                {
+                    AddNotifySettings(deviceId, new List<UserNotificationSetting>() { setting });
+                }
             }
             else
             {
