@@ -1,10 +1,12 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 using Amazon.Runtime;
 using Amazon.S3;
+using Amazon.S3.Model;
 using Brimerel.ICSCommon.Dal.ObjectStore;
 using Brimerel.ICSCommon.Model.Inst;
 using Xunit;
@@ -37,8 +39,14 @@ namespace Brimerel.ICSCommon.Dal.Tests
             Assert.Equal("attachment; filename=photo.jpg", string.Join("", response.Content.Headers.GetValues("Content-Disposition")));
             Assert.InRange(link.ExpirationDate, DateTime.UtcNow.AddHours(23), DateTime.UtcNow.AddHours(25));
 
+            // More keys than one listing holds.
+            await Task.WhenAll(Enumerable.Range(0, 1000).Select(i => Client.PutObjectAsync(new PutObjectRequest { BucketName = "logbook-images", Key = device + "/n" + i, ContentBody = "n" })));
             _dal.DeleteS3ObjectByKeyPrefix(device + "/");
             Assert.Empty((await Client.ListObjectsAsync("logbook-images", device)).S3Objects);
+
+            var unreachable = new S3Dal(new AmazonS3Client(new BasicAWSCredentials("S3RVER", "S3RVER"),
+                new AmazonS3Config { ServiceURL = "http://localhost:1", ForcePathStyle = true, SignatureVersion = "2", MaxErrorRetry = 0 }));
+            Assert.ThrowsAny<Exception>(() => unreachable.UploadStream(new MemoryStream(new byte[1]), key));
         }
 
         [Fact]

@@ -18,8 +18,7 @@ namespace Brimerel.ICSCommon.Dal.ObjectStore
 		}
 
 		/// <summary>
-		/// Errors are written to the console and not rethrown, so callers cannot tell whether the
-		/// upload happened.
+		/// Errors are written to the console and rethrown to the caller.
 		/// </summary>
 		public void UploadStream(Stream stream, S3KeyBuilder s3KeyBuilder)
 		{
@@ -43,6 +42,7 @@ namespace Brimerel.ICSCommon.Dal.ObjectStore
 			catch (Exception ex)
 			{
 				Console.WriteLine(ex);
+				throw;
 			}
 		}
 
@@ -73,14 +73,20 @@ namespace Brimerel.ICSCommon.Dal.ObjectStore
 				MaxKeys = 1000
 			};
 
-			var response = _client.ListObjectsAsync(deleteObjectRequest);
-			var s3ObjectList = response.Result.S3Objects;
-
-			foreach (var fileStoreData in s3ObjectList)
+			// One listing holds at most 1000 keys, so the prefix is listed again while more remain.
+			bool isTruncated;
+			do
 			{
-				DeleteS3Object(fileStoreData.Key);
+				var response = _client.ListObjectsAsync(deleteObjectRequest);
+				var s3ObjectList = response.Result.S3Objects;
 
-			}
+				foreach (var fileStoreData in s3ObjectList)
+				{
+					DeleteS3Object(fileStoreData.Key);
+
+				}
+				isTruncated = response.Result.IsTruncated;
+			} while (isTruncated);
 		}
 		
 		public SecureDownloadUrlResult GetPresignedDownloadUrl(string s3Key, string fileName, CustomerAttachmentType attachmentType)
