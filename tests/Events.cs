@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Brimerel.ICSCommon.Model.Inst;
 
@@ -8,7 +9,7 @@ namespace Brimerel.ICSCommon.Dal.Tests
     /// </summary>
     public static class Events
     {
-        public const long Day = 86400000;
+        public const long Day = TimeSpan.MillisecondsPerDay;
 
         public static InstrumentEvent Run(string deviceId, string name, string submittedBy, SequenceStatus status, long sampleTotal,
             long sampleCompleted, long submittedTime, long processingSeconds, int errors = 0,

@@ -175,7 +175,7 @@ namespace Brimerel.ICSCommon.Dal.Connection
         /// <summary>
         /// Gets the application security collection
         /// </summary>
-        public static IMongoCollection<AppSecurity> AppSecurity => _database.GetCollection<AppSecurity>("appsecurity");
+        public static IMongoCollection<AppSecurity> AppSecurity => _database.GetCollection<AppSecurity>(CollectionName.appsecurity);
 
         /// <summary>
         /// Gets the instrument security collection

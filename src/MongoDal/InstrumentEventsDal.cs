@@ -314,7 +314,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
                     // The processing-time condition cannot be expressed in this query and is
                     // returned for in-memory filtering instead. If several are given, only the
                     // last one is kept.
-                    if (fieldName.ToLower()=="totalprocessingtimeseconds")
+                    if (fieldName.ToLower() == FieldNames.TotalProcessingTimeSeconds)
                     {
                         ret.TotalProcessingTimeFilter = filterSnippet;
                         continue;
@@ -336,10 +336,10 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
                             {
                                 var values = fieldValue.Split(':');
                                 fromValue = System.Convert.ToInt64(values[0]);
-                                // Date bounds are epoch milliseconds, and 86400 * 1000 is one day.
+                                // Date bounds are epoch milliseconds, and one day is added to the end.
                                 // "inrange" with value "0:86400000" yields [0, 172800000), so the
                                 // whole end day is included.
-                                toValue = System.Convert.ToInt64(values[1]) + (86400 * 1000);
+                                toValue = System.Convert.ToInt64(values[1]) + TimeSpan.MillisecondsPerDay;
                             }
 
                             if (fieldName.ToLower() == FieldNames.SampleCountTotal)
@@ -358,7 +358,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
                                 // 86400000). Sample-count filters other than "inrange" skip this
                                 // and read fieldValue directly, so their from and to values stay
                                 // 0.
-                                toValue = System.Convert.ToInt64(fieldValue) + (86400 * 1000);
+                                toValue = System.Convert.ToInt64(fieldValue) + TimeSpan.MillisecondsPerDay;
                             }
                         }
 
