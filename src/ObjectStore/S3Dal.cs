@@ -66,7 +66,7 @@ namespace Brimerel.ICSCommon.Dal.ObjectStore
 		/// </summary>
 		public void DeleteS3ObjectByKeyPrefix(string s3KeyPrefix)
 		{
-			var deleteObjectRequest = new ListObjectsRequest
+			var listObjectsRequest = new ListObjectsRequest
 			{
 				BucketName = AppConfigValues.Instance.LogbookImagesBucket,
 				Prefix = s3KeyPrefix,
@@ -77,7 +77,7 @@ namespace Brimerel.ICSCommon.Dal.ObjectStore
 			bool isTruncated;
 			do
 			{
-				var response = _client.ListObjectsAsync(deleteObjectRequest);
+				var response = _client.ListObjectsAsync(listObjectsRequest);
 				var s3ObjectList = response.Result.S3Objects;
 
 				foreach (var fileStoreData in s3ObjectList)
@@ -91,7 +91,7 @@ namespace Brimerel.ICSCommon.Dal.ObjectStore
 		
 		public SecureDownloadUrlResult GetPresignedDownloadUrl(string s3Key, string fileName, CustomerAttachmentType attachmentType)
 		{
-			var urlRequest = new SecureDownloadUrlResult();
+			var urlResult = new SecureDownloadUrlResult();
 
 			var getObject = new GetPreSignedUrlRequest
 			{
@@ -116,10 +116,10 @@ namespace Brimerel.ICSCommon.Dal.ObjectStore
 				}
 			}
 
-			urlRequest.PresignedUploadUrl = _client.GetPreSignedURL(getObject);
-			urlRequest.ExpirationDate = getObject.Expires;
+			urlResult.PresignedUploadUrl = _client.GetPreSignedURL(getObject);
+			urlResult.ExpirationDate = getObject.Expires;
 
-			return urlRequest;
+			return urlResult;
 		}
 
 

@@ -24,11 +24,11 @@ namespace Brimerel.ICSCommon.Dal.ObjectStore
 		{
 			get
 			{
-				return FullKeyExt();
+				return BuildFullKey();
 			}
 		}
 
-		private string FullKeyExt()
+		private string BuildFullKey()
 		{
 			// Example: device "D1", day "E", stamp "T", file "a.txt" gives "D1/D1_E_T_a.txt". Null
 			// parts become empty text.
