@@ -59,11 +59,11 @@ namespace Brimerel.ICSCommon.Dal.MongoDal.V2
 
         public bool? UserHasAccess(string deviceId, string sproxPrincipalId)
         {
-            var iar = GetByDeviceId(deviceId);
-            if (iar?.Users == null || iar.Users.Count == 0 || sproxPrincipalId == null)
+            var existingData = GetByDeviceId(deviceId);
+            if (existingData?.Users == null || existingData.Users.Count == 0 || sproxPrincipalId == null)
                 return null;
 
-            return iar?.Users.FirstOrDefault(u => sproxPrincipalId == u.PrincipalId) != null;
+            return existingData?.Users.FirstOrDefault(u => sproxPrincipalId == u.PrincipalId) != null;
         }
 
         public void AddLinkedUser(string deviceId, string principalId, string userName)
@@ -85,7 +85,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal.V2
                         d => d.UsersPendingLinking, principalId))
             );
 
-            //#2. Update -> set AdministratorUserDisplayName = UserDisplayName
+            //#2. Update -> set AdministratorUserDisplayName = UserName
             MongoCnn.InstInfoCollection.UpdateOne(
                 Builders<InstrumentInfo>.Filter.Eq(d => d.DeviceId, deviceId),
                 Builders<InstrumentInfo>.Update.Combine(
@@ -144,10 +144,10 @@ namespace Brimerel.ICSCommon.Dal.MongoDal.V2
             // the original administrator is requesting to become the manager again.
             if (currentManager == null)
             {
-                var originalManger = existingData.OriginalManager;
+                var originalManager = existingData.OriginalManager;
 
                 // Give this user access again if they are the original admin and they have a valid token 
-                if (originalManger?.PrincipalId == principalId && existingData.MasterToken == masterToken)
+                if (originalManager?.PrincipalId == principalId && existingData.MasterToken == masterToken)
                 {
                     ModifyManagerWithOriginalAdmin(deviceId);
                     return true;

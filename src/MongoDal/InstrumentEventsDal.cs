@@ -27,7 +27,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
 
         private static class FieldNames
         {
-            public static readonly List<string> dateAndNumberColumns = new List<string>
+            public static readonly List<string> DateColumns = new List<string>
                                                                        {
                                                                            "submittedtime",
                                                                            "starttime",
@@ -46,7 +46,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
             public const string SampleCountTotal = "samplecounttotal";
             public const string SubmittedTime = "submittedtime";
             public const string StartTime = "starttime";
-            public const string Completedtime = "completedtime";
+            public const string CompletedTime = "completedtime";
             public const string TotalProcessingTimeSeconds = "totalprocessingtimeseconds";
 
         }
@@ -122,41 +122,41 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
 
         public InstrumentEventsWithActivity GetByDeviceIdPaged(string deviceId, string sort, string filter, int? skip = default(int?), int? limit = default(int?))
         {
-            var filterProjection = this.GetFilterDefinition(deviceId, filter);
+            var eventFilters = this.GetFilterDefinition(deviceId, filter);
             var sortDef = GetSortDefinition(sort);
             var instEventWithActivity = new InstrumentEventsWithActivity();
             instEventWithActivity.InstrumentEvents = new List<InstrumentEvent>();
             instEventWithActivity.InstrumentRecentActivity = new InstrumentRecentActivity();
 
-            var aggregateInstEvents = MongoCnn.InstEventCollection.Find(
-                filterProjection.FilterDef).Sort(sortDef);
+            var matchingInstEvents = MongoCnn.InstEventCollection.Find(
+                eventFilters.FilterDef).Sort(sortDef);
 
             // Without a processing-time filter, the query result is used as is. Otherwise rows are
             // filtered in memory first, so the totals and the paging both see only the rows that
             // survive.
-            if (string.IsNullOrEmpty(filterProjection.TotalProcessingTimeFilter))
+            if (string.IsNullOrEmpty(eventFilters.TotalProcessingTimeFilter))
             {
                 // Activity totals are computed over every matching run, not only over the returned
                 // page.
-                instEventWithActivity.InstrumentRecentActivity = this.GetActivityDetails(aggregateInstEvents.ToList());
+                instEventWithActivity.InstrumentRecentActivity = this.GetActivityDetails(matchingInstEvents.ToList());
 
                 var paginatedData = new List<InstrumentEvent>();
                 if (limit == null && skip == null)
                 {
-                    paginatedData = aggregateInstEvents.ToList();
+                    paginatedData = matchingInstEvents.ToList();
                 }
                 else
                 {
                     // Paging happens in memory after all matches are loaded. Skip defaults to 0, and
                     // a call that gives only skip returns every row after it.
-                    paginatedData = aggregateInstEvents.ToList().Skip(skip.GetValueOrDefault()).ToList().Take(limit.GetValueOrDefault(int.MaxValue)).ToList();
+                    paginatedData = matchingInstEvents.ToList().Skip(skip.GetValueOrDefault()).ToList().Take(limit.GetValueOrDefault(int.MaxValue)).ToList();
                 }
 
                 instEventWithActivity.InstrumentEvents = paginatedData.ToList();
             }
             else
             {
-                var finalFilteredList = this.GetFinalFilteredList(aggregateInstEvents.ToList(), filterProjection.TotalProcessingTimeFilter);
+                var finalFilteredList = this.GetFinalFilteredList(matchingInstEvents.ToList(), eventFilters.TotalProcessingTimeFilter);
                 instEventWithActivity.InstrumentRecentActivity = this.GetActivityDetails(finalFilteredList.ToList());
                 var paginatedData = new List<InstrumentEvent>();
                 if (limit == null && skip == null)
@@ -269,17 +269,17 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
         /// </summary>
         public long GetEventsFilteredCount(string deviceId, string filter)
         {
-            var filterProjection = this.GetFilterDefinition(deviceId, filter);
+            var eventFilters = this.GetFilterDefinition(deviceId, filter);
             long count;
-            if (string.IsNullOrEmpty(filterProjection.TotalProcessingTimeFilter))
+            if (string.IsNullOrEmpty(eventFilters.TotalProcessingTimeFilter))
             {
                 // The count runs on the server when no in-memory condition is present. Otherwise
                 // every match is loaded and counted after filtering.
-                count = MongoCnn.InstEventCollection.Find(filterProjection.FilterDef).Count();
+                count = MongoCnn.InstEventCollection.Find(eventFilters.FilterDef).Count();
             }
             else
             {
-                var finalfilteredList = this.GetFinalFilteredList(MongoCnn.InstEventCollection.Find(filterProjection.FilterDef).ToList(), filterProjection.TotalProcessingTimeFilter);
+                var finalfilteredList = this.GetFinalFilteredList(MongoCnn.InstEventCollection.Find(eventFilters.FilterDef).ToList(), eventFilters.TotalProcessingTimeFilter);
                 count = finalfilteredList.Count();
             }
             
@@ -322,9 +322,9 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
                      
                     string pattern = string.Empty;
 
-                    // Field names are compared lowercased, so the names in dateAndNumberColumns
+                    // Field names are compared lowercased, so the names in DateColumns
                     // and the FieldNames constants must stay lowercase to match.
-                    if (FieldNames.dateAndNumberColumns.Contains(fieldName.ToLower())
+                    if (FieldNames.DateColumns.Contains(fieldName.ToLower())
                         || fieldName.ToLower() == FieldNames.SampleCountTotal)
                     {
                         long fromValue = 0;
@@ -332,7 +332,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
 
                         if (operation == "inrange")
                         {
-                            if (FieldNames.dateAndNumberColumns.Contains(fieldName.ToLower()))
+                            if (FieldNames.DateColumns.Contains(fieldName.ToLower()))
                             {
                                 var values = fieldValue.Split(':');
                                 fromValue = System.Convert.ToInt64(values[0]);
@@ -351,7 +351,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
                         }
                         else
                         {
-                            if (FieldNames.dateAndNumberColumns.Contains(fieldName.ToLower()))
+                            if (FieldNames.DateColumns.Contains(fieldName.ToLower()))
                             {
                                 fromValue = System.Convert.ToInt64(fieldValue);
                                 // A single date value becomes the day window [value, value +
@@ -403,7 +403,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
                                             toValue);
 
                                         break;
-                                    case FieldNames.Completedtime:
+                                    case FieldNames.CompletedTime:
 
                                         filterDef &= filterBuilder.Gte(
                                             m => m.DetailSequenceActivity.CompletedTime,
@@ -455,7 +455,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
                                             fromValue);
 
                                         break;
-                                    case FieldNames.Completedtime:
+                                    case FieldNames.CompletedTime:
 
                                         filterDef &= filterBuilder.Lt(
                                             m => m.DetailSequenceActivity.CompletedTime,
@@ -510,7 +510,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
                                             toValue);
 
                                         break;
-                                    case FieldNames.Completedtime:
+                                    case FieldNames.CompletedTime:
 
                                         filterDef &= filterBuilder.Gte(
                                             m => m.DetailSequenceActivity.CompletedTime,
@@ -631,7 +631,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
                                             toValue);
 
                                         break;
-                                    case FieldNames.Completedtime:
+                                    case FieldNames.CompletedTime:
 
                                         filterDef &= filterBuilder.Gte(
                                             m => m.DetailSequenceActivity.CompletedTime,

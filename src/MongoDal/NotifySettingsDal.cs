@@ -32,8 +32,8 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
         {
             // A null count means no document exists (or its Settings is null), so the branch
             // decides between appending and creating.
-            int? si = GetNotifySettingsCount(deviceId);
-            if (si != null)
+            int? settingsCount = GetNotifySettingsCount(deviceId);
+            if (settingsCount != null)
             {
                 // PushEach appends without checking for an existing entry with the same Email, so
                 // repeated calls can leave duplicates.
@@ -63,8 +63,8 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
         /// <param name="userId">The userId string.</param>
         public void RemoveUserFromNotifySetting(string deviceId, string userId)
         {
-            var si = GetNotifySettingsCount(deviceId);
-            if (si != null)
+            var settingsCount = GetNotifySettingsCount(deviceId);
+            if (settingsCount != null)
             {
                 // Removes every entry whose Email equals userId exactly; the match is
                 // case-sensitive, unlike the update below.

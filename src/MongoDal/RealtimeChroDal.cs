@@ -21,7 +21,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
         // We return host file start and endtim values also.
         public RealTimeChroDataFlat GetByDeviceId(string deviceId, float realTimeLastRt, string lastRawFileSeenByClient)
         {
-            var rstDoc = GetByDeviceId2(deviceId, realTimeLastRt);      
+            var rstDoc = GetFlatByDeviceId(deviceId, realTimeLastRt);      
             if(rstDoc == null)
             {
                 return null;
@@ -34,20 +34,20 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
                 // We piviot from whatever document we just retreived, to a single document that includes the whole chromatogram.
                 // That is what happens when a raw file rolls over.
                 // This incurs two DB hits instead of one.
-                RealTimeChroDataFlat rstDoc2 = GetByDeviceId2(deviceId, 0);
-                rstDoc2.DiagnosticMessage = "rawfile rolled over, resulted in two DB queries";
-                return rstDoc2;
+                RealTimeChroDataFlat wholeChroDoc = GetFlatByDeviceId(deviceId, 0);
+                wholeChroDoc.DiagnosticMessage = "rawfile rolled over, resulted in two DB queries";
+                return wholeChroDoc;
             }
 
             // Null when there are no new points; comparing with a null time is false, so
             // FileEndTime then stays unchanged.
-            double? tmm = rstDoc.Points?.LastOrDefault()?.Time;
+            double? lastPointTime = rstDoc.Points?.LastOrDefault()?.Time;
 
             // Extends the reported end time to the newest point returned when the stored value
             // lags behind it.
-            if(rstDoc.FileEndTime < tmm)
+            if(rstDoc.FileEndTime < lastPointTime)
             {
-                rstDoc.FileEndTime = tmm.GetValueOrDefault();
+                rstDoc.FileEndTime = lastPointTime.GetValueOrDefault();
             }
 
             return rstDoc;
@@ -55,7 +55,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
         }
 
         // Returns just the points that are after realTimeLastRt.
-        private RealTimeChroDataFlat GetByDeviceId2(string deviceId, float realTimeLastRt)
+        private RealTimeChroDataFlat GetFlatByDeviceId(string deviceId, float realTimeLastRt)
         {
             var v = MongoCnn.RealTimeChroData
                 .Aggregate()
