@@ -120,7 +120,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
 
 
 
-        public InstrumentEventsWithActivity GetByDeviceIdPaged(string deviceId, string sort, string filter, int? skip = default(int?), int? limit = default(int?))
+        public InstrumentEventsWithActivity GetByDeviceIdPaged(string deviceId, string sort, string filter, int? skip = null, int? limit = null)
         {
             var eventFilters = this.GetFilterDefinition(deviceId, filter);
             var sortDef = GetSortDefinition(sort);
@@ -140,7 +140,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
                 // page.
                 instEventWithActivity.InstrumentRecentActivity = this.GetActivityDetails(matchingInstEvents.ToList());
 
-                var paginatedData = new List<InstrumentEvent>();
+                List<InstrumentEvent> paginatedData;
                 if (limit == null && skip == null)
                 {
                     paginatedData = matchingInstEvents.ToList();
@@ -149,26 +149,26 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
                 {
                     // Paging happens in memory after all matches are loaded. Skip defaults to 0, and
                     // a call that gives only skip returns every row after it.
-                    paginatedData = matchingInstEvents.ToList().Skip(skip.GetValueOrDefault()).ToList().Take(limit.GetValueOrDefault(int.MaxValue)).ToList();
+                    paginatedData = matchingInstEvents.ToList().Skip(skip.GetValueOrDefault()).Take(limit.GetValueOrDefault(int.MaxValue)).ToList();
                 }
 
-                instEventWithActivity.InstrumentEvents = paginatedData.ToList();
+                instEventWithActivity.InstrumentEvents = paginatedData;
             }
             else
             {
                 var finalFilteredList = this.GetFinalFilteredList(matchingInstEvents.ToList(), eventFilters.TotalProcessingTimeFilter);
-                instEventWithActivity.InstrumentRecentActivity = this.GetActivityDetails(finalFilteredList.ToList());
-                var paginatedData = new List<InstrumentEvent>();
+                instEventWithActivity.InstrumentRecentActivity = this.GetActivityDetails(finalFilteredList);
+                List<InstrumentEvent> paginatedData;
                 if (limit == null && skip == null)
                 {
-                    paginatedData = finalFilteredList.ToList();
+                    paginatedData = finalFilteredList;
                 }
                 else
                 {
-                    paginatedData = finalFilteredList.ToList().Skip(skip.GetValueOrDefault()).ToList().Take(limit.GetValueOrDefault(int.MaxValue)).ToList();
+                    paginatedData = finalFilteredList.Skip(skip.GetValueOrDefault()).Take(limit.GetValueOrDefault(int.MaxValue)).ToList();
                 }
 
-                instEventWithActivity.InstrumentEvents = paginatedData.ToList();
+                instEventWithActivity.InstrumentEvents = paginatedData;
             }
 
             return instEventWithActivity;
@@ -228,37 +228,34 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
             var finalfilteredList = new List<InstrumentEvent>();
             if (!string.IsNullOrEmpty(totalProcessingTimeFilter))
             {
-                if (!string.IsNullOrEmpty(totalProcessingTimeFilter))
+                string[] filters = totalProcessingTimeFilter.Split(new[] {':'}, 3);
+                string fieldName = filters[0];
+                // The field name part is not used here, because the caller only passes
+                // processing-time snippets.
+                string operation = filters[1].ToLower();
+                string fieldValue = filters[2];
+                switch (operation)
                 {
-                    string[] filters = totalProcessingTimeFilter.Split(new[] {':'}, 3);
-                    string fieldName = filters[0];
-                    // The field name part is not used here, because the caller only passes
-                    // processing-time snippets.
-                    string operation = filters[1].ToLower();
-                    string fieldValue = filters[2];
-                    switch (operation)
-                    {
-                        case "lessthan":
-                            finalfilteredList =
-                                initialFilteredList.Where(
-                                        x =>
-                                            x.DetailSequenceActivity?.TotalProcessingTimeSeconds <
-                                            System.Convert.ToInt64(fieldValue)).ToList();
-                            break;
-                        case "greaterthan":
-                            finalfilteredList =
-                                initialFilteredList.Where(
-                                        x =>
-                                            x.DetailSequenceActivity?.TotalProcessingTimeSeconds >
-                                            System.Convert.ToInt64(fieldValue)).ToList();
-                            break;
-                        default:
-                            finalfilteredList = initialFilteredList;
-                            break;
-                    }
-
-                    return finalfilteredList;
+                    case "lessthan":
+                        finalfilteredList =
+                            initialFilteredList.Where(
+                                    x =>
+                                        x.DetailSequenceActivity?.TotalProcessingTimeSeconds <
+                                        System.Convert.ToInt64(fieldValue)).ToList();
+                        break;
+                    case "greaterthan":
+                        finalfilteredList =
+                            initialFilteredList.Where(
+                                    x =>
+                                        x.DetailSequenceActivity?.TotalProcessingTimeSeconds >
+                                        System.Convert.ToInt64(fieldValue)).ToList();
+                        break;
+                    default:
+                        finalfilteredList = initialFilteredList;
+                        break;
                 }
+
+                return finalfilteredList;
             }
 
             return initialFilteredList;
