@@ -24,22 +24,19 @@ namespace Brimerel.ICSCommon.Dal.MongoDal.V2
     {
         public AppSecurity GetAppUserRoleByPrincipalId(string principalId)
         {
-            var result = MongoCnn.AppSecurity.Find(
+            return MongoCnn.AppSecurity.Find(
                 Builders<AppSecurity>.Filter.Eq(d => d.PrincipalId, principalId)
             ).FirstOrDefault();
-            return result;
         }
 
         public List<AppSecurity> GetAllAppAdminUsers()
         {
-            var result = MongoCnn.AppSecurity.Find(FilterDefinition<AppSecurity>.Empty).ToList();
-            return result;
+            return MongoCnn.AppSecurity.Find(FilterDefinition<AppSecurity>.Empty).ToList();
         }
 
         public long CountRecordsInCollection()
         {
-            var result = MongoCnn.AppSecurity.CountDocuments(FilterDefinition<AppSecurity>.Empty);
-            return result;
+            return MongoCnn.AppSecurity.CountDocuments(FilterDefinition<AppSecurity>.Empty);
         }
 
         public void Insert(List<AppSecurity> appSecurity)

@@ -16,15 +16,13 @@ namespace Brimerel.ICSCommon.Dal.MongoDal.V2
     {
         public void Replace(AppSettingsDynamic appSettings)
         {
-            var result = MongoCnn.AppSettingCollection.ReplaceOne(FilterDefinition<AppSettingsDynamic>.Empty, appSettings,
+            MongoCnn.AppSettingCollection.ReplaceOne(FilterDefinition<AppSettingsDynamic>.Empty, appSettings,
                 new ReplaceOptions{IsUpsert = true});
         }
 
         public AppSettingsDynamic Get()
         {
-            var data = MongoCnn.AppSettingCollection.Find(FilterDefinition<AppSettingsDynamic>.Empty).FirstOrDefault();
-
-            return data;
+            return MongoCnn.AppSettingCollection.Find(FilterDefinition<AppSettingsDynamic>.Empty).FirstOrDefault();
         }
     }
 }

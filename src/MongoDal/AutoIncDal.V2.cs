@@ -35,8 +35,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal.V2
 
         public int NextAutoIncrementIdAsInt(string id, int reserveCount = 1)
         {
-            int result = (int)NextAutoIncrementId(id, reserveCount);
-            return result;
+            return (int)NextAutoIncrementId(id, reserveCount);
         }
 
 

@@ -34,7 +34,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal.V2
                     IsUpsert = true,
                     ReturnDocument = ReturnDocument.After
                 });
-            var commandMessage = new InstCommandMessage(deviceId, (long)status.AutoIncId, instCommand);
+            var commandMessage = new InstCommandMessage(deviceId, status.AutoIncId, instCommand);
             MongoCnn.InstCommandMessageCollection.InsertOne(commandMessage);
             return commandMessage;
         }
@@ -49,8 +49,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal.V2
         {
             var builder = Builders<InstCommandMessage>.Filter;
             var filter = builder.Gt(f => f.Id.MessageId, lastMessageIdSeen) & builder.Eq(f => f.Id.DeviceId, deviceId);
-            var result = MongoCnn.InstCommandMessageCollection.Find(filter).SortBy(f => f.Id.MessageId).ToList();
-            return result;
+            return MongoCnn.InstCommandMessageCollection.Find(filter).SortBy(f => f.Id.MessageId).ToList();
         }
     }
 }

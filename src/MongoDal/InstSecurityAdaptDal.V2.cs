@@ -47,14 +47,12 @@ namespace Brimerel.ICSCommon.Dal.MongoDal.V2
         {
             var builder = Builders<InstSecurityAdapt>.Filter;
             var filter = builder.Eq(f => f.DeviceId, deviceId);
-            var result = MongoCnn.InstSecurityCollection.Find(filter).FirstOrDefault();
-            return result;
+            return MongoCnn.InstSecurityCollection.Find(filter).FirstOrDefault();
         }
 
         public List<InstSecurityAdapt> GetAll()
         {
-            var result = MongoCnn.InstSecurityCollection.Find(FilterDefinition<InstSecurityAdapt>.Empty).ToList();
-            return result;
+            return MongoCnn.InstSecurityCollection.Find(FilterDefinition<InstSecurityAdapt>.Empty).ToList();
         }
 
         public bool? UserHasAccess(string deviceId, string sproxPrincipalId)
@@ -187,9 +185,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal.V2
         public List<string> GetAllLinkedDevicesForUser(string userPrincipalId)
         {
             var filter = Builders<InstSecurityAdapt>.Filter.ElemMatch(d => d.Users, d => d.PrincipalId == userPrincipalId);
-            var result = MongoCnn.InstSecurityCollection.Find(filter).Project(r => r.DeviceId).ToList();
-
-            return result;
+            return MongoCnn.InstSecurityCollection.Find(filter).Project(r => r.DeviceId).ToList();
         }
 
 

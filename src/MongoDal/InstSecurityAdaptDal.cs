@@ -186,11 +186,9 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
 
         public List<string> GetAllLinkedDevicesForUser(string userPrincipalId)
         {
-            var listOfDevices = MongoCnn.InstSecurityCollection
+            return MongoCnn.InstSecurityCollection
                 .Find(Builders<InstSecurityAdapt>.Filter.ElemMatch(p => p.Users, m => m.PrincipalId == userPrincipalId))
                 .Project(x => x.DeviceId).ToList();
-
-            return listOfDevices;
         }
 
         /// <summary>

@@ -31,11 +31,9 @@ namespace Brimerel.ICSCommon.Dal.MongoDal.V2
         /// <returns></returns>
         public InstrumentSettings GetInstrumentSettingsByDeviceId(string deviceId)
         {
-            var result = MongoCnn.InstSettingsCollection.Find(
+            return MongoCnn.InstSettingsCollection.Find(
                 Builders<InstrumentSettings>.Filter.Eq(d => d.DeviceId, deviceId)
             ).FirstOrDefault();
-
-            return result;
         }
         #endregion
 

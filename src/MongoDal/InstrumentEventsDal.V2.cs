@@ -127,9 +127,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal.V2
                 }
             }
             
-            long result = MongoCnn.InstEventCollection.Count(filterResult);
-
-            return result;
+            return MongoCnn.InstEventCollection.Count(filterResult);
         }
 
         /// <summary>
@@ -139,12 +137,11 @@ namespace Brimerel.ICSCommon.Dal.MongoDal.V2
         /// <returns></returns>
         public List<InstrumentEvent> GetRecentEventsByDeviceId(string deviceId)
         {
-            var result = MongoCnn.InstEventCollection.Find(
+            return MongoCnn.InstEventCollection.Find(
                     Builders<InstrumentEvent>.Filter.Eq(d => d.DeviceId, deviceId))
                 .Sort(Builders<InstrumentEvent>.Sort.Descending(f => f.EventTimestamp))
                 .Limit(10)
                 .ToList();
-            return result;
         }
 
 
@@ -156,11 +153,10 @@ namespace Brimerel.ICSCommon.Dal.MongoDal.V2
         /// <returns></returns>
         public InstrumentEvent GetBySequenceId(string deviceId, string sequenceId)
         {
-            var result = MongoCnn.InstEventCollection.Find(
+            return MongoCnn.InstEventCollection.Find(
                 Builders<InstrumentEvent>.Filter.Eq(d => d.DeviceId, deviceId) &
                 Builders<InstrumentEvent>.Filter.Eq(d => d.DetailSequenceActivity.SequenceId, sequenceId)
             ).FirstOrDefault();
-            return result;
         }
 
         /// <summary>
@@ -188,7 +184,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal.V2
             instEvent.Id = instEvent.Id ?? GetBySequenceId(instEvent.DeviceId, instEvent.DetailSequenceActivity.SequenceId)?.Id
                 ?? ObjectId.GenerateNewId().ToString();
             //Using InsertOrUpdate, insert the event
-            var result = MongoCnn.InstEventCollection.ReplaceOne(
+            MongoCnn.InstEventCollection.ReplaceOne(
                 Builders<InstrumentEvent>.Filter.Eq(d => d.DetailSequenceActivity.SequenceId, instEvent.DetailSequenceActivity.SequenceId) &
                 Builders<InstrumentEvent>.Filter.Eq(d => d.DeviceId, instEvent.DeviceId),
                 instEvent,
@@ -227,12 +223,10 @@ namespace Brimerel.ICSCommon.Dal.MongoDal.V2
         /// <returns></returns>
         public List<InstrumentEvent> GetEventsByDeviceId(string deviceId)
         {
-            List<InstrumentEvent> result = MongoCnn.InstEventCollection.Find(
+            return MongoCnn.InstEventCollection.Find(
                 Builders<InstrumentEvent>.Filter.Eq(
                     d => d.DeviceId, deviceId)
             ).ToList();
-
-            return result;
         }
 
         /// <summary>
@@ -245,9 +239,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal.V2
 
             var builder = Builders<InstrumentInfo>.Filter; //field search
             var filter = builder.In(f => f.DeviceId, deviceIdList);
-            var result = MongoCnn.InstInfoCollection.Find(filter).SortByDescending(f => f.InstrumentStatusLastUpdated).Project(f=>f.AcquisitionStationName).ToList();
-
-            return result;
+            return MongoCnn.InstInfoCollection.Find(filter).SortByDescending(f => f.InstrumentStatusLastUpdated).Project(f=>f.AcquisitionStationName).ToList();
         }
     }
 }

@@ -57,7 +57,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
         // Returns just the points that are after realTimeLastRt.
         private RealTimeChroDataFlat GetFlatByDeviceId(string deviceId, float realTimeLastRt)
         {
-            var v = MongoCnn.RealTimeChroData
+            return MongoCnn.RealTimeChroData
                 .Aggregate()
                 .Match(m => m.DeviceID == deviceId)
                 .Project(p => new RealTimeChroDataFlat
@@ -74,7 +74,6 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
                     SampleRateTimeBinMinutes = p.ChroPlotData.SampleRateTimeBinMinutes
                 })
                 .FirstOrDefault();
-            return v;
         }
 
         public void Replace(RealTimeChroData data)

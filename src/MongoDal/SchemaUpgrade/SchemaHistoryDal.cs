@@ -29,9 +29,7 @@ namespace Brimerel.ICSCommon.Dal.MongoDal.SchemaUpgrade
             // Empty collection yields null here, which maps to version 0 so the first upgrade
             // starts from zero.
             AppDbSchemaHistory last = MongoCnn.AppDbSchemaHistoryCollection.Find(m => true).SortByDescending(m => m.SchemaVersion).Limit(1).FirstOrDefault();
-            int appSchemaVersion = last?.SchemaVersion ?? 0;
-
-            return appSchemaVersion;
+            return last?.SchemaVersion ?? 0;
         }
         public void AddtoAppSchemaHistory(AppDbSchemaHistory data)
         {
