@@ -131,45 +131,26 @@ namespace Brimerel.ICSCommon.Dal.MongoDal
             var matchingInstEvents = MongoCnn.InstEventCollection.Find(
                 eventFilters.FilterDef).Sort(sortDef);
 
-            // Without a processing-time filter, the query result is used as is. Otherwise rows are
-            // filtered in memory first, so the totals and the paging both see only the rows that
-            // survive.
-            if (string.IsNullOrEmpty(eventFilters.TotalProcessingTimeFilter))
+            // Matches are loaded once. A processing-time filter is applied to them in memory, and
+            // without one GetFinalFilteredList returns them as they are, so the totals and the
+            // paging both see only the rows that survive.
+            var finalFilteredList = this.GetFinalFilteredList(matchingInstEvents.ToList(), eventFilters.TotalProcessingTimeFilter);
+            // Activity totals are computed over every matching run, not only over the returned
+            // page.
+            instEventWithActivity.InstrumentRecentActivity = this.GetActivityDetails(finalFilteredList);
+            List<InstrumentEvent> paginatedData;
+            if (limit == null && skip == null)
             {
-                // Activity totals are computed over every matching run, not only over the returned
-                // page.
-                instEventWithActivity.InstrumentRecentActivity = this.GetActivityDetails(matchingInstEvents.ToList());
-
-                List<InstrumentEvent> paginatedData;
-                if (limit == null && skip == null)
-                {
-                    paginatedData = matchingInstEvents.ToList();
-                }
-                else
-                {
-                    // Paging happens in memory after all matches are loaded. Skip defaults to 0, and
-                    // a call that gives only skip returns every row after it.
-                    paginatedData = matchingInstEvents.ToList().Skip(skip.GetValueOrDefault()).Take(limit.GetValueOrDefault(int.MaxValue)).ToList();
-                }
-
-                instEventWithActivity.InstrumentEvents = paginatedData;
+                paginatedData = finalFilteredList;
             }
             else
             {
-                var finalFilteredList = this.GetFinalFilteredList(matchingInstEvents.ToList(), eventFilters.TotalProcessingTimeFilter);
-                instEventWithActivity.InstrumentRecentActivity = this.GetActivityDetails(finalFilteredList);
-                List<InstrumentEvent> paginatedData;
-                if (limit == null && skip == null)
-                {
-                    paginatedData = finalFilteredList;
-                }
-                else
-                {
-                    paginatedData = finalFilteredList.Skip(skip.GetValueOrDefault()).Take(limit.GetValueOrDefault(int.MaxValue)).ToList();
-                }
-
-                instEventWithActivity.InstrumentEvents = paginatedData;
+                // Paging happens in memory after all matches are loaded. Skip defaults to 0, and
+                // a call that gives only skip returns every row after it.
+                paginatedData = finalFilteredList.Skip(skip.GetValueOrDefault()).Take(limit.GetValueOrDefault(int.MaxValue)).ToList();
             }
+
+            instEventWithActivity.InstrumentEvents = paginatedData;
 
             return instEventWithActivity;
         }
